@@ -1,0 +1,15 @@
+namespace Alvilia.Aplikace.Solrozo.Sestavy
+{
+    public class SestavaPrehledPraceServis : Uloha
+    {
+        public SestavaPrehledPraceServis()
+        {
+            Caption = "Servisní práce";
+        }
+
+        protected override object GetFormInternal()
+        {
+            return new FormSestavaPrehledPraceServis();
+        }
+    }
+}

@@ -1,0 +1,116 @@
+using Aplex.Framework;
+using Aplex.Framework.Application;
+using Aplex.Framework.Application.XAF;
+using Aplex.Model;
+using Aplex.Model.Generator;
+using Alvilia.Aplikace;
+using Alvilia.Aplikace.Forms;
+using Alvilia.Aplikace.Models;
+using System;
+using System.Collections.Generic;
+using System.Linq.Expressions;
+
+
+namespace Alvilia.ZalriVel.Data
+{
+    [AXProxy(typeof(VyrobniPrikaz))]
+    public class ChovaniVyrobnihoPrikazuSolrozo : ChovaniDokladu
+    {
+
+        public override List<AXMenuItem> DejMenuAkci(IAXInteractive proPrvek)
+        {
+            var items = base.DejMenuAkci(proPrvek);
+            if ((proPrvek.Form is FormKniha a) && a.DataType == typeof(VyrobniPrikaz))
+            {
+                var xx = new AXMenuButton(proPrvek.Form)
+                {
+                    Caption = "Zahájit výrobu",
+                    Enabled = true,
+                    ImageName = "Replace",
+                    ImageVisibility = AXControl.AXImageVisibilityEnum.Both
+                };
+                xx.Clicked += TlacitkoNovyVPpodleKostry_Clicked;
+                items.Add(xx);
+
+                var op = new AXMenuButton(proPrvek.Form)
+                {
+                    Caption = "Opravy",
+                    Enabled = true,
+                    ImageName = "LoadPageSetup",
+                    ImageVisibility = AXControl.AXImageVisibilityEnum.Both
+                };
+                op.Clicked += TlacitkOpravyVPpodleKostry_Clicked;
+                items.Add(op);
+
+                var zz = new AXMenuButton(proPrvek.Form)
+                {
+                    Caption = "Odvod výroby",
+                    Enabled = true,
+                    ImageName = "Apply",
+                    ImageVisibility = AXControl.AXImageVisibilityEnum.Both
+                };
+                zz.Clicked += TlacitkoUkoncitVyrobu_Clicked;
+                items.Add(zz);
+            }
+
+
+            return items;
+        }
+
+        private async void TlacitkoUkoncitVyrobu_Clicked(object sender, EventArgs e)
+        {
+            AXMenuItem polozkamenu = (AXMenuItem)sender;
+            FormData form = (FormData)polozkamenu.Form;
+            if (form is FormKniha)
+            {
+                if (await new UlohaOdvodVyrobyProtektor().RunEx() is FormOdvodVyrobyProtektor f)
+                {
+                    int vp = (int)form.FocusedDataObject?.Key;
+                    f.oidVP = vp;
+                    f.formkreloadu = form;
+                    f.Show();
+                }
+            }
+
+        }
+
+        private async void TlacitkOpravyVPpodleKostry_Clicked(object sender, EventArgs e)
+        {
+            AXMenuItem polozkamenu = (AXMenuItem)sender;
+            FormData form = (FormData)polozkamenu.Form;
+            if (form is FormKniha)
+            {
+                if (await new UlohaOpravyProtektor().RunEx() is FormOpravyProtektor f)
+                {
+                    int vp = (int)form.FocusedDataObject?.Key;
+                    f.oidVP = vp;
+                    f.formkreloadu = form;
+                    f.Show();
+                }
+            }
+        }
+
+        private async void TlacitkoNovyVPpodleKostry_Clicked(object sender, EventArgs e)
+        {
+            if (sender is AXMenuItem)
+            {
+
+                AXMenuItem polozkamenu = (AXMenuItem)sender;
+                FormData form = (FormData)polozkamenu.Form;
+                if (await new UlohaNovyVPnaProtektor().RunEx() is FormNovyVPnaProtektor f)
+                {
+                    f.formkreloadu = form;
+                    f.Show();
+                }
+            }
+        }
+
+
+
+
+
+    }
+
+
+
+}

@@ -1,0 +1,30 @@
+using Aplex.Framework;
+using Aplex.Framework.Application;
+using System.Linq;
+using Alvilia.Aplikace.Forms;
+using DevExpress.Xpo;
+using Alvilia.ZalriVel.Props.Kod;
+
+namespace Alvilia.Aplikace
+{
+    public class KartaZakazkySolrozoForm : KartaServisniZakazkaForm
+    {
+        public KartaZakazkySolrozoForm(AXFormTask task = null)
+            : base(task)
+        {
+        }
+
+        protected override void Init()
+        {
+            base.Init();            
+        }
+        protected override void AfterDataSpaceSet(AXSpace dataSpace)
+        {
+            base.AfterDataSpaceSet(dataSpace);
+            var pohyby = DataSpace.Session.Query<PohybProduktu>()
+                .Where(x => ((ServisniZakazka)x.Zakazka).SPZ != null
+                && x.Zakazka.Kod != null
+                ).ToList();
+        }
+    }
+}

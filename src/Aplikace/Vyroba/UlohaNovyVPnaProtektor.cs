@@ -1,0 +1,20 @@
+using DevExpress.Data.Filtering;
+using Aplex.Framework.Application;
+using Aplex.Framework.Conveyors;
+using Aplex.Framework.Graphics;
+
+namespace Alvilia.Aplikace
+{
+    public class UlohaNovyVPnaProtektor : Uloha
+    {
+        public UlohaNovyVPnaProtektor()
+        {
+            Caption = "Zahájení výroby";
+        }
+
+        protected override object GetFormInternal()
+        {
+            return new FormNovyVPnaProtektor();
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using DevExpress.Xpo;
+using Aplex.Framework;
+using Aplex.Framework.Application;
+using Aplex.Framework.Conveyors;
+using Aplex.Framework.Graphics;
+using Alvilia.Aplikace;
+using Alvilia.Aplikace.Forms;
+using Alvilia.ZalriVel.Props.Kod;
+
+namespace Alvilia.Aplikace
+{
+    [AXProxy]
+    public class CiselnikCenikuZL : Uloha
+    {
+        public CiselnikCenikuZL()
+        {
+            Caption = "Ceníky ZL";
+        }
+
+        protected override object GetFormInternal()
+        {
+            return new FormCiselnik<CenikZL>(this);
+        }
+    }
+}
