@@ -183,7 +183,7 @@ public partial class BLSolrozo
         VP.NaSklad = skladKostra;
         VP.Stav = VP.Session.Query<StavVyrobnihoPrikazu>()
             .FirstOrDefault(x => x.SystemovyStav ==
-                                 SystemoveStavyVyrobnihoPrikazu.Rozpracovan);
+                                 SystemovyStavVPEnum.Rozpracovan);
 
         pozadavek = new PozadavekNaProdukt(prostor);
         VP.Komponenty.Add(pozadavek);

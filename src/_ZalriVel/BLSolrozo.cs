@@ -1,11 +1,8 @@
 using System;
 using Aplex.Framework;
 using Alvilia.Aplikace;
-using Aplex.Model.Data;
 using DevExpress.Xpo;
-using DevExpress.Data.Linq;
 using DevExpress.Data.Filtering;
-using Aplex.Model.Property;
 using System.IO;
 using System.Collections.ObjectModel;
 using System.Text.Json;

@@ -33,5 +33,23 @@ namespace Alvilia.ZalriVel.Data
 
             return menuItems;
         }
+
+        private void Tlacitko_Clicked(object sender, EventArgs e)
+        {
+            FormDokladPrevodka dok = ((AXMenuItem)sender).Form as FormDokladPrevodka;
+
+            if (dok != null)
+            {
+                Prevodka doklad = dok.Doklad;
+
+                if (doklad != null)
+                {
+                    foreach (PohybProduktu item in doklad.PohybyProduktu.Where(x => x.DP?.Kod == "20" && x.CenaNaklad == 0))
+                    {
+                        BLSolrozo.NastavVyrobniCenuProtektoru(item);
+                    }
+                }
+            }
+        }
     }
 }

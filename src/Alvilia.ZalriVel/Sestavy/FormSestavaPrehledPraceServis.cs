@@ -5,7 +5,6 @@ namespace Alvilia.Aplikace.Solrozo.Sestavy
     using System.Collections;
     using System.Collections.Generic;
     using Aplex.Framework.Application;
-    using Aplex.Framework.DevExpess.Grid;
     using Alvilia.Aplikace;
     using Alvilia.Aplikace.Forms;
     using Aplex.Framework;

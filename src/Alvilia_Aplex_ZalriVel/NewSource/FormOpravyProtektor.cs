@@ -1,15 +1,10 @@
 using Aplex.Framework;
-using Aplex.Framework.Accessibility;
 using Aplex.Framework.Application;
-using Aplex.Framework.Data;
-using Aplex.Framework.SupervisorCore;
-using Aplex.Graphics;
-using Aplex.Model;
+using static Aplex.Framework.SupervisorCore;
 using DevExpress.Data.Filtering;
 using DevExpress.Xpo;
 using Alvilia.Aplikace;
 using Alvilia.Aplikace.Forms;
-using Alvilia.ZalriVel.Core;
 using System;
 using System.Linq;
 

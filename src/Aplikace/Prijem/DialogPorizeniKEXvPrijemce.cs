@@ -7,7 +7,6 @@ using Aplex.Framework.Application;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Alvilia.ZalriVel.Props.Kod;
 
 namespace Alvilia.Aplikace
 {

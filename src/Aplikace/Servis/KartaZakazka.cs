@@ -3,7 +3,6 @@ using Aplex.Framework.Application;
 using System.Linq;
 using Alvilia.Aplikace.Forms;
 using DevExpress.Xpo;
-using Alvilia.ZalriVel.Props.Kod;
 
 namespace Alvilia.Aplikace
 {

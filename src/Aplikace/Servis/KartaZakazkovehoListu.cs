@@ -1,10 +1,7 @@
 using DevExpress.Xpo;
 using Aplex.Framework;
 using Aplex.Framework.Application;
-using Aplex.Framework.Conveyors;
-using Aplex.Framework.Graphics;
 using Alvilia.Aplikace.Forms;
-using Alvilia.ZalriVel.Props.Kod;
 
 namespace Alvilia.Aplikace
 {

@@ -1,8 +1,6 @@
 using DevExpress.Xpo;
 using Aplex.Framework;
 using Aplex.Framework.Application;
-using Aplex.Framework.Conveyors;
-using Aplex.Framework.Graphics;
 using Alvilia.Aplikace.Forms;
 
 namespace Alvilia.Aplikace

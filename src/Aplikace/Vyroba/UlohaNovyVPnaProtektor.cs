@@ -1,7 +1,5 @@
 using DevExpress.Data.Filtering;
 using Aplex.Framework.Application;
-using Aplex.Framework.Conveyors;
-using Aplex.Framework.Graphics;
 
 namespace Alvilia.Aplikace
 {

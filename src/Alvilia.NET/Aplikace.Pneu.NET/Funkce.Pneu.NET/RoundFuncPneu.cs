@@ -1,6 +1,4 @@
-using Torravio.Framework;
-using Torravio.Graphics;
-using Torravio.Model;
+using Aplex.Framework;
 using DevExpress.Xpo;
 using Alvilia.Aplikace;
 using System;
@@ -71,7 +69,7 @@ namespace Alvilia.ZalriVel
                 CenikNaObdobi ceniknaObdobi = ds.Query<CenikNaObdobi>().FirstOrDefault(x => x.Cenik.Kod == "A" && x.PlatnyOd <= DateTime.Today && x.PlatnyDo >= DateTime.Today);
                 if (ceniknaObdobi == null)
                 {
-                    Torravio.Framework.SupervisorCore.ShowDialogMessage("Nenalezen ceník ", "");
+                    Aplex.Framework.SupervisorCore.ShowDialogMessage("Nenalezen ceník ", "");
                     return;
                 }
 
@@ -158,10 +156,10 @@ namespace Alvilia.ZalriVel
                     chyby += ex.Message + Environment.NewLine;
                 }
 
-                if (!string.IsNullOrEmpty(chyby)) { Torravio.Framework.SupervisorCore.ShowDialogMessage(chyby, ""); return; }
+                if (!string.IsNullOrEmpty(chyby)) { Aplex.Framework.SupervisorCore.ShowDialogMessage(chyby, ""); return; }
 
 
-                Torravio.Framework.SupervisorCore.ShowDialogMessage("OK", "");
+                Aplex.Framework.SupervisorCore.ShowDialogMessage("OK", "");
 
 
 
@@ -195,10 +193,10 @@ namespace Alvilia.ZalriVel
                     chyby += ex.Message + Environment.NewLine;
                 }
 
-                if (!string.IsNullOrEmpty(chyby)) { Torravio.Framework.SupervisorCore.ShowDialogMessage(chyby, ""); return; }
+                if (!string.IsNullOrEmpty(chyby)) { Aplex.Framework.SupervisorCore.ShowDialogMessage(chyby, ""); return; }
 
 
-                Torravio.Framework.SupervisorCore.ShowDialogMessage("OK", "");
+                Aplex.Framework.SupervisorCore.ShowDialogMessage("OK", "");
 
 
 
@@ -235,10 +233,10 @@ namespace Alvilia.ZalriVel
                     }
                 }
 
-                if (!string.IsNullOrEmpty(chyby)) { Torravio.Framework.SupervisorCore.ShowDialogMessage(chyby, ""); return; }
+                if (!string.IsNullOrEmpty(chyby)) { Aplex.Framework.SupervisorCore.ShowDialogMessage(chyby, ""); return; }
 
                 
-                Torravio.Framework.SupervisorCore.ShowDialogMessage("OK", "");
+                Aplex.Framework.SupervisorCore.ShowDialogMessage("OK", "");
             }
         }
 
@@ -269,10 +267,10 @@ namespace Alvilia.ZalriVel
                     }
                 }
 
-                if (!string.IsNullOrEmpty(chyby)) { Torravio.Framework.SupervisorCore.ShowDialogMessage(chyby, ""); return; }
+                if (!string.IsNullOrEmpty(chyby)) { Aplex.Framework.SupervisorCore.ShowDialogMessage(chyby, ""); return; }
 
 
-                Torravio.Framework.SupervisorCore.ShowDialogMessage("OK", "");
+                Aplex.Framework.SupervisorCore.ShowDialogMessage("OK", "");
             }
         }
         /// <summary>

@@ -1,11 +1,7 @@
 using Aplex.Framework;
 using Aplex.Framework.Application;
-using Aplex.Framework.Application.XAF;
-using Aplex.Model;
-using Aplex.Model.Generator;
 using Alvilia.Aplikace;
 using Alvilia.Aplikace.Forms;
-using Alvilia.Aplikace.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;

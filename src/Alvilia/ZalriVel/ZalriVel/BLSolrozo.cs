@@ -3,20 +3,16 @@ using Alvilia.Aplikace;
 using Aplex.Framework;
 using static Aplex.Framework.SupervisorCore;
 using static Aplex.Framework.AXExtensionsCore;
-using Aplex.Graphics;
 using System;
 using System.Data;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
-using DevExpress.Xpo.DB;
 using DevExpress.Xpo.Metadata;
 
 using System.IO;
 
 using DevExpress.Data.Filtering;
-using DevExpress.Data;
-using Aplex.Model;
 using System.Net.NetworkInformation;
 
 

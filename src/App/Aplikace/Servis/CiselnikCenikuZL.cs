@@ -1,11 +1,8 @@
 using DevExpress.Xpo;
 using Aplex.Framework;
 using Aplex.Framework.Application;
-using Aplex.Framework.Conveyors;
-using Aplex.Framework.Graphics;
 using Alvilia.Aplikace;
 using Alvilia.Aplikace.Forms;
-using Alvilia.ZalriVel.Props.Kod;
 
 namespace Alvilia.Aplikace
 {

@@ -1,6 +1,4 @@
 using Aplex.Framework;
-using DevExpress.Utils;
-using DevExpress.Utils.Extensions;
 using DevExpress.Xpo;
 using Alvilia.Aplikace;
 using Alvilia.Aplikace.Forms;
@@ -9,8 +7,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Net.NetworkInformation;
-using static Alvilia.Aplikace.Nabidka;
-using static Alvilia.Aplikace.Objednavka;
 
 
 namespace Alvilia.ZalriVel

@@ -6,7 +6,6 @@ using DevExpress.Xpo;
 using Alvilia.Aplikace;
 using Alvilia.Aplikace.Forms;
 
-using Alvilia.ZalriVel.Core;
 
 using System.ComponentModel;
 

@@ -1,0 +1,5 @@
+namespace Alvilia.Aplikace;
+
+public class ServisniZakazkaSolrozoValidace
+{
+}
