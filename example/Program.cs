@@ -39,19 +39,20 @@ var nove = new Session().Vse<XPBaseObject>(false).Where(o => !puvodni.Contains(o
 Console.WriteLine("Nové doklady:");
 foreach (var doklad in nove.OfType<Doklad>())
 {
-    Console.WriteLine($"  {doklad.GetType().Name} {doklad.ThisString} ze dne {doklad.Datum:d} zakázka {doklad.Zakazka?.ThisString} subjekt {doklad.Subjekt?.ThisString}");
+    Console.WriteLine($"  {doklad.GetType().Name} {doklad.ThisString} ze dne {doklad.Datum:yyyy-MM-dd} zakázka {doklad.Zakazka?.ThisString} subjekt {doklad.Subjekt?.ThisString}");
     foreach (var radek in doklad.PohybyProduktu)
         Console.WriteLine($"    {radek.Produkt?.Kod} {radek.Mnozstvi} ks série {radek.Serie?.ThisString} sklad {radek.Sklad?.Kod} DP {radek.DP?.Kod} cena {radek.CenaNaklad:0.####} {radek.Poznamka}");
     if (doklad is VyrobniPrikaz vp)
         foreach (var pozadavek in vp.PozadavkyNaProdukt)
             Console.WriteLine($"    {pozadavek.Strana} {pozadavek.Produkt?.Kod} série {pozadavek.Serie?.ThisString} {pozadavek.Mnozstvi}/{pozadavek.PotvrzeneMnozstvi}");
 }
-Console.WriteLine("Ostatní nové objekty: " + string.Join(", ", nove.Where(o => o is not Doklad).GroupBy(o => o.GetType().Name).Select(g => $"{g.Key} {g.Count()}")));
+Console.WriteLine("Ostatní nové objekty: " + string.Join(", ", nove.Where(o => o is not Doklad).GroupBy(o => o.GetType().Name).Select(g => $"{g.Key} {g.Count()} ({string.Join(", ", g.Take(12))})")));
 
 void Krok(string krok, AXForm dialog)
 {
     Console.WriteLine($"> {krok}");
     var form = dialog ?? AXForm.OtevreneFormy.LastOrDefault();
+    var texty = form?.Ovladace.OfType<AXTextDataField>().ToDictionary(o => o, o => o.Data);
     try
     {
         Proved(krok, form);
@@ -65,6 +66,9 @@ void Krok(string krok, AXForm dialog)
     foreach (var tisk in SupervisorCore.Tisky.Skip(tisku))
         Console.WriteLine($"  tisk: {tisk}");
     (zprav, tisku) = (SupervisorCore.Zpravy.Count, SupervisorCore.Tisky.Count);
+    foreach (var (pole, hodnota) in texty ?? new())
+        if (!Equals(pole.Data, hodnota) && pole.Name != krok.Split('=')[0])
+            Console.WriteLine($"  {pole.Caption}: {pole.Data}");
     var aktualni = AXForm.OtevreneFormy.LastOrDefault();
     if (aktualni != null && aktualni != form)
         Console.WriteLine($"  otevřen formulář: {aktualni.GetCaption()}");
@@ -141,9 +145,10 @@ void Proved(string krok, AXForm form)
             ovladac.Data = ovladac is AXLookUpControl lookup ? Najdi(lookup.DejSeznam(), hodnota) : hodnota;
         else if (form.GetType().GetProperty("Podminky")?.GetValue(form) is PodminkySestavy podminky && podminky.Dej(nazev) is IPodminkaSestavy podminka)
             podminky.Vyber(nazev, typeof(DatovyObjekt).IsAssignableFrom(podminka.TypHodnoty) ? Najdi(form.DataSpace.DejObjekty(podminka.TypHodnoty), hodnota)
-                : Convert.ChangeType(hodnota, podminka.TypHodnoty, CultureInfo.InvariantCulture), nerovno ? OperatorPodminkyEnum.NeniRovno : OperatorPodminkyEnum.Rovno);
-        else if (form is FormEditovatelneData karta && karta.Data?.GetType().GetProperty(nazev) is { } clen)
-            clen.SetValue(karta.Data, typeof(DatovyObjekt).IsAssignableFrom(clen.PropertyType) ? Najdi(Seznam(form, nazev), hodnota) : Convert.ChangeType(hodnota, Nullable.GetUnderlyingType(clen.PropertyType) ?? clen.PropertyType, CultureInfo.InvariantCulture));
+                : Preved(hodnota, podminka.TypHodnoty), nerovno ? OperatorPodminkyEnum.NeniRovno : OperatorPodminkyEnum.Rovno);
+        else if (form is FormEditovatelneData karta && Cil(karta, nazev, out var clen) is { } cil)
+            clen.SetValue(cil, typeof(DatovyObjekt).IsAssignableFrom(clen.PropertyType) ? Najdi(karta.DejHledacek((IAXDataDescription)cil, clen.Name), hodnota)
+                : Preved(hodnota, Nullable.GetUnderlyingType(clen.PropertyType) ?? clen.PropertyType));
         else
             throw new Exception($"neznámé pole {nazev}; pole: {string.Join(", ", form.Ovladace.Where(o => o is not AXButtonDataField).Select(o => o.Name))}");
         return;
@@ -164,20 +169,35 @@ List<object> Seznam(AXForm form, string cesta)
     if (form.DejOvladac(cesta) is AXLookUpControl lookup)
         return lookup.DejSeznam();
     var karta = (FormEditovatelneData)form;
+    return karta.DejHledacek((IAXDataDescription)Cil(karta, cesta, out var clen), clen.Name);
+}
+
+object Cil(FormEditovatelneData karta, string cesta, out System.Reflection.PropertyInfo clen)
+{
     object data = karta.Data;
     var casti = cesta.Split('.');
     foreach (var cast in casti[..^1])
     {
-        var zavorka = cast.IndexOf('[');
-        var kolekce = (IEnumerable)data.GetType().GetProperty(cast[..zavorka]).GetValue(data);
-        data = Najdi(kolekce.Cast<object>(), cast[(zavorka + 1)..^1]);
+        var konec = cast.IndexOfAny(new[] { '[', '+' });
+        var kolekce = (IList)data.GetType().GetProperty(cast[..konec]).GetValue(data);
+        if (cast[konec] == '+')
+            kolekce.Add(data = Activator.CreateInstance(kolekce.GetType().GetGenericArguments()[0], karta.DataSpace));
+        else
+        {
+            var klic = cast[(konec + 1)..^1];
+            data = klic.StartsWith('#') ? kolekce[int.Parse(klic[1..]) - 1] : Najdi(kolekce.Cast<object>(), klic);
+        }
     }
-    return karta.DejHledacek((IAXDataDescription)data, casti[^1]);
+    clen = data?.GetType().GetProperty(casti[^1]);
+    return clen == null ? null : data;
 }
+
+object Preved(string hodnota, Type typ) =>
+    typ.IsEnum ? Enum.Parse(typ, hodnota) : Convert.ChangeType(hodnota, typ, CultureInfo.InvariantCulture);
 
 object Najdi(IEnumerable<object> seznam, string hodnota)
 {
-    string[] Klice(object o) => new[] { "Kod", "Cislo", "Nazev", "Hodnota", "Oid" }
+    string[] Klice(object o) => new[] { "Kod", "Cislo", "Nazev", "Hodnota", "InterniCarovyKod", "Oid" }
         .Select(n => o.GetType().GetProperty(n)?.GetValue(o)?.ToString()).Append(o.ToString())
         .Append((o.GetType().GetProperty("Parametr")?.GetValue(o) as Ciselnik)?.Kod).ToArray();
     var seznamObjektu = seznam.ToList();

@@ -19,6 +19,7 @@ namespace Alvilia.Aplikace.Forms
         public virtual Type DataType => null;
         public virtual IAXDataDescription FocusedDataObject { get; set; }
         public virtual IEnumerable<IAXDataDescription> SelectedDataObjects => FocusedDataObject == null ? new List<IAXDataDescription>() : new List<IAXDataDescription> { FocusedDataObject };
+        public override string GetCaption() => Caption ?? Task?.Caption ?? $"{GetType().Name.Split('`')[0]} {DataType?.Name}";
         public ChovaniDatVAplikaci Chovani => DataType == null ? null : SupervisorCore.DejChovani(DataType) as ChovaniDatVAplikaci;
 
         protected virtual List<AXMenuItem> VlastniMenu() => new();
@@ -70,14 +71,29 @@ namespace Alvilia.Aplikace.Forms
 
         public List<AXMenuItem> DejMenuTabulky() => Chovani?.DejMenuAkci(Tabulka) ?? new();
 
-        protected override List<AXMenuItem> VlastniMenu() => new() { Akce("Otevřít", () =>
+        protected override List<AXMenuItem> VlastniMenu() => new()
         {
-            if (FocusedDataObject != null && ChovaniAplikace.DejFormDetailu(this, DataType) is FormEditovatelneData detail)
+            Akce("Otevřít", () =>
             {
-                detail.Data = FocusedDataObject.GetDataObject(detail.DataSpace);
-                detail.Show();
-            }
-        }) };
+                if (FocusedDataObject != null && ChovaniAplikace.DejFormDetailu(this, DataType) is FormEditovatelneData detail)
+                {
+                    detail.Data = FocusedDataObject.GetDataObject(detail.DataSpace);
+                    detail.Show();
+                }
+            }),
+            Akce("Nový", () =>
+            {
+                if (ChovaniAplikace.DejFormDetailu(this, DataType) is FormEditovatelneData detail)
+                {
+                    if (detail is FormDoklad doklad)
+                        doklad.Poridit();
+                    else
+                        detail.Data = Activator.CreateInstance(DataType, detail.DataSpace);
+                    detail.StavEditace = TypPraceSDatyEnum.NovyZaznam;
+                    detail.Show();
+                }
+            })
+        };
     }
 
     public class FormKniha<T> : FormKniha
@@ -129,6 +145,8 @@ namespace Alvilia.Aplikace.Forms
     public class FormDoklad : FormEditovatelneData
     {
         public FormDoklad(AXFormTask task = null) : base(task) { }
+
+        public virtual void Poridit(RadaDokladu rada = null) { }
     }
 
     public class FormDoklad<T> : FormDoklad where T : Doklad
@@ -138,7 +156,7 @@ namespace Alvilia.Aplikace.Forms
         public override Type DataType => typeof(T);
         public T Doklad => Data as T;
 
-        public virtual void Poridit(RadaDokladu rada = null)
+        public override void Poridit(RadaDokladu rada = null)
         {
             var rok = UcetniRok.DejRokProDatum(DateTime.Today, DataSpace);
             rada ??= DataSpace.Query<RadaDokladu>().FirstOrDefault(x => x.TypDokladu.Kod == typeof(T).Name && x.UcetniRok == rok);
@@ -276,6 +294,8 @@ namespace Alvilia.Aplikace
     public class FormTiskStitkuPrijemky : FormAlvilia
     {
         public void Run() { }
+
+        public new void Show() { }
 
         public void NastavData(List<Doklad> doklady)
         {

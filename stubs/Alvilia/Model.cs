@@ -245,7 +245,7 @@ namespace Alvilia.Aplikace
 
     public class Serie : DatovyObjekt
     {
-        public Serie(Session s) : base(s) { }
+        public Serie(Session s) : base(s) { InterniCarovyKod = $"S{Oid}"; }
         public string Cislo { get; set; }
         public string InterniCarovyKod { get; set; }
         public Produkt Produkt { get; set; }

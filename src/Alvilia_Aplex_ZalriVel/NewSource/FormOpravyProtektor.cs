@@ -165,7 +165,7 @@ namespace Alvilia.ZalriVel
 
         private void ButtonStorno_Clicked(object sender, EventArgs e)
         {
-
+            this.Close(true);
         }
 
         private void ButtonSrot_Clicked(object sender, EventArgs e)

@@ -70,7 +70,7 @@ public class ChovaniZakazekSolrozo : ChovaniDatVAplikaci
 
                 if (zakazka.ZakazkovyList != null)
                 {
-                    criteria &= new BinaryOperator("ZakazkovyList.Oid", zakazka.Oid);
+                    criteria &= new BinaryOperator("ZakazkovyList.Oid", zakazka.ZakazkovyList.Oid);
                 }
 
                 info.Criteria = criteria;
@@ -148,6 +148,7 @@ public class ChovaniZakazekSolrozo : ChovaniDatVAplikaci
                 ImageVisibility = AXControl.AXImageVisibilityEnum.Checked
             };
             vystavitDLMenuButtonPrace.Clicked += VystavDLprace_Clicked;
+            results.Add(vystavitDLMenuButtonPrace);
 
 
 
@@ -161,6 +162,16 @@ public class ChovaniZakazekSolrozo : ChovaniDatVAplikaci
             vystavitDLMenuButtonProdej.Clicked += VystavDLprodej_Clicked;
 
             results.Add(vystavitDLMenuButtonProdej);
+
+            var vystavitODMenuButton = new AXMenuButton(proPrvek.Form, "vystavitOD")
+            {
+                Caption = "Nová objednávka došlá",
+                Enabled = true,
+                ImageName = "TextBox",
+                ImageVisibility = AXControl.AXImageVisibilityEnum.Checked
+            };
+            vystavitODMenuButton.Clicked += VystavitOD_Clicked;
+            results.Add(vystavitODMenuButton);
 
             var vystavitFakturuMenuButton = new AXMenuButton(proPrvek.Form, "vystavfakturu")
             {

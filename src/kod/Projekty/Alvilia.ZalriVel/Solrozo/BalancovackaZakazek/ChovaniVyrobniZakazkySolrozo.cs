@@ -37,6 +37,7 @@ public class ChovaniVyrobniZakazkySolrozo : ChovaniVyrobniZakazky
         ImageName = "New"
       };
       tlacitkoPrijmiKostry.Clicked += TlacitkoPrijmiKostry_Clicked;
+      menuItems.Insert(1, tlacitkoPrijmiKostry);
 
 
     }
