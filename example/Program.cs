@@ -8,6 +8,7 @@ using Aplex.Framework;
 using Aplex.Framework.Application;
 using DevExpress.Xpo;
 
+CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 VzorovaDatabaze.Napln();
 var supervisor = new SolrozoSupervisor();
 supervisor.Spustit();
@@ -42,6 +43,8 @@ foreach (var doklad in nove.OfType<Doklad>())
     Console.WriteLine($"  {doklad.GetType().Name} {doklad.ThisString} ze dne {doklad.Datum:yyyy-MM-dd} zakázka {doklad.Zakazka?.ThisString} subjekt {doklad.Subjekt?.ThisString}");
     foreach (var radek in doklad.PohybyProduktu)
         Console.WriteLine($"    {radek.Produkt?.Kod} {radek.Mnozstvi} ks série {radek.Serie?.ThisString} sklad {radek.Sklad?.Kod} DP {radek.DP?.Kod} cena {radek.CenaNaklad:0.####} {radek.Poznamka}");
+    if (doklad is DodaciList dodaciList && dodaciList.SkupinaFaktury != null)
+        Console.WriteLine($"    fakturován v {dodaciList.SkupinaFaktury.ThisString}");
     if (doklad is VyrobniPrikaz vp)
         foreach (var pozadavek in vp.PozadavkyNaProdukt)
             Console.WriteLine($"    {pozadavek.Strana} {pozadavek.Produkt?.Kod} série {pozadavek.Serie?.ThisString} {pozadavek.Mnozstvi}/{pozadavek.PotvrzeneMnozstvi}");
@@ -121,6 +124,11 @@ void Proved(string krok, AXForm form)
     if (krok.StartsWith("seznam:"))
     {
         Console.WriteLine("  " + string.Join(", ", Seznam(form, krok[7..])));
+        return;
+    }
+    if (krok == "zavřít")
+    {
+        form.Close();
         return;
     }
     if (krok == "kategorie" && form is FormKniha skupiny)

@@ -85,10 +85,8 @@ namespace Alvilia.Aplikace.Forms
             {
                 if (ChovaniAplikace.DejFormDetailu(this, DataType) is FormEditovatelneData detail)
                 {
-                    if (detail is FormDoklad doklad)
-                        doklad.Poridit();
-                    else
-                        detail.Data = Activator.CreateInstance(DataType, detail.DataSpace);
+                    (detail as FormDoklad)?.Poridit();
+                    detail.Data ??= Activator.CreateInstance(DataType, detail.DataSpace);
                     detail.StavEditace = TypPraceSDatyEnum.NovyZaznam;
                     detail.Show();
                 }
@@ -286,9 +284,10 @@ namespace Alvilia.Aplikace
         }
     }
 
-    public class KartaServisniZakazkaForm : FormKarta<ServisniZakazka>
+    public class KartaServisniZakazkaForm : FormDoklad
     {
         public KartaServisniZakazkaForm(AXFormTask task = null) : base(task) { }
+        public override Type DataType => typeof(ServisniZakazka);
     }
 
     public class FormTiskStitkuPrijemky : FormAlvilia

@@ -255,7 +255,7 @@ namespace Alvilia.Aplikace
         public string Poznamka { get; set; }
         public XPCollection<HodnotaParametruProduktu> HodnotyParametru => GetCollection<HodnotaParametruProduktu>(nameof(HodnotaParametruProduktu.Serie));
         public XPCollection<PozadavekNaProdukt> Pozadavky => GetCollection<PozadavekNaProdukt>(nameof(PozadavekNaProdukt.Serie));
-        public override string ThisString => Cislo ?? base.ThisString;
+        public override string ThisString => Cislo ?? InterniCarovyKod;
 
         private IEnumerable<PohybProduktu> Pohyby => Session.Vse<PohybProduktu>(true).Where(p => p.Serie == this && !p.NeskladovyPohyb);
         public decimal ZustatekCena => Pohyby.Sum(p => p.Strana == DruhPrijemVydejEnum.Vydej ? -p.CastkaNaklad : p.CastkaNaklad);
