@@ -12,6 +12,7 @@ namespace Alvilia.Aplikace
     public enum DPHuDodaniMimoCR { Ne, Ano }
     public enum DalsiCleneniProduktu { Ne = 0, Zadne = 0, Bez_dalsiho_cleneni = 0, Serie = 1, SledovaneSeriemi = 1, VyrobniCislo = 1 }
 
+    [NonPersistent]
     public class Ciselnik : DatovyObjekt
     {
         public Ciselnik(Session session) : base(session) { }

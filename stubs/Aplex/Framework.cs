@@ -145,6 +145,7 @@ namespace Aplex.Framework
         public DatovyProstor(object data, bool novy) { }
     }
 
+    [NonPersistent]
     public class DatovyObjekt : XPObject, IAXDataDescription
     {
         public DatovyObjekt(Session session) : base(session) { }

@@ -20,8 +20,10 @@ namespace DevExpress.Xpo
         internal static Type TableOf(Type t) => tables.GetOrAdd(t, static t =>
         {
             if (!typeof(XPBaseObject).IsAssignableFrom(t) || t == typeof(XPBaseObject) || t == typeof(XPObject)) return null;
-            while (t.BaseType != typeof(XPObject) && t.BaseType != typeof(XPBaseObject)) t = t.BaseType;
-            return t;
+            Type table = null;
+            for (; t != typeof(XPObject) && t != typeof(XPBaseObject); t = t.BaseType)
+                if (!t.IsDefined(typeof(NonPersistentAttribute), false)) table = t;
+            return table;
         });
 
         static IEnumerable<List<XPBaseObject>> Tables(Type t)
@@ -387,4 +389,10 @@ namespace DevExpress.Xpo.Metadata
         public string FullName => ClassType.FullName;
         public string TableName => (XpoStore.TableOf(ClassType) ?? ClassType).Name;
     }
+}
+
+namespace DevExpress.Xpo
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class NonPersistentAttribute : Attribute { }
 }
