@@ -132,6 +132,15 @@ namespace Alvilia.Aplikace.Forms
     public class FormKarta : FormEditovatelneData
     {
         public FormKarta(AXFormTask task = null) : base(task) { }
+
+        public override List<AXMenuItem> DejMenu()
+        {
+            var tabulky = (DataType?.GetProperties() ?? Array.Empty<System.Reflection.PropertyInfo>())
+                .Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(DevExpress.Xpo.XPCollection<>))
+                .Select(p => SupervisorCore.DejChovani(p.PropertyType.GetGenericArguments()[0]) as ChovaniDatVAplikaci)
+                .Where(c => c != null && c != Chovani).Distinct();
+            return base.DejMenu().Concat(tabulky.SelectMany(c => c.DejMenuAkci(new AXColumnsView(this)))).ToList();
+        }
     }
 
     public class FormKarta<T> : FormKarta
