@@ -134,8 +134,13 @@ void Proved(string krok, AXForm form)
     if (krok == "kategorie" && form is FormKniha skupiny)
     {
         dynamic info = skupiny.Chovani.DejKategorizaci(skupiny.Tabulka, null);
-        foreach (var skupina in info.Seskup((dynamic)typeof(Enumerable).GetMethod("Cast").MakeGenericMethod(info.GetType().GetGenericArguments()[0]).Invoke(null, new object[] { skupiny.Seznam })))
-            Console.WriteLine($"  {skupina.Key}: {string.Join(", ", (IEnumerable<object>)skupina)}");
+        foreach (IGrouping<object, object> skupina in info.Seskup((dynamic)typeof(Enumerable).GetMethod("Cast").MakeGenericMethod(info.GetType().GetGenericArguments()[0]).Invoke(null, new object[] { skupiny.Seznam })))
+            Console.WriteLine($"  {skupina.Key}: {string.Join(", ", skupina)}");
+        return;
+    }
+    if (krok.StartsWith("ukaž:") && form is FormEditovatelneData ukazovana && Cil(ukazovana, krok[5..], out var ukazany) is { } objekt)
+    {
+        Console.WriteLine($"  {krok[5..]} = {ukazany.GetValue(objekt)}");
         return;
     }
     if (krok == "serializace" && form is FormData serializace)
@@ -155,7 +160,7 @@ void Proved(string krok, AXForm form)
             podminky.Vyber(nazev, typeof(DatovyObjekt).IsAssignableFrom(podminka.TypHodnoty) ? Najdi(form.DataSpace.DejObjekty(podminka.TypHodnoty), hodnota)
                 : Preved(hodnota, podminka.TypHodnoty), nerovno ? OperatorPodminkyEnum.NeniRovno : OperatorPodminkyEnum.Rovno);
         else if (form is FormEditovatelneData karta && Cil(karta, nazev, out var clen) is { } cil)
-            clen.SetValue(cil, typeof(DatovyObjekt).IsAssignableFrom(clen.PropertyType) ? Najdi(karta.DejHledacek((IAXDataDescription)cil, clen.Name), hodnota)
+            clen.SetValue(cil, typeof(DatovyObjekt).IsAssignableFrom(clen.PropertyType) ? Najdi(cil is IAXDataDescription radek ? karta.DejHledacek(radek, clen.Name) : form.DataSpace.DejObjekty(clen.PropertyType), hodnota)
                 : Preved(hodnota, Nullable.GetUnderlyingType(clen.PropertyType) ?? clen.PropertyType));
         else
             throw new Exception($"neznámé pole {nazev}; pole: {string.Join(", ", form.Ovladace.Where(o => o is not AXButtonDataField).Select(o => o.Name))}");
@@ -187,6 +192,11 @@ object Cil(FormEditovatelneData karta, string cesta, out System.Reflection.Prope
     foreach (var cast in casti[..^1])
     {
         var konec = cast.IndexOfAny(new[] { '[', '+' });
+        if (konec < 0)
+        {
+            data = data.GetType().GetProperty(cast).GetValue(data);
+            continue;
+        }
         var kolekce = (IList)data.GetType().GetProperty(cast[..konec]).GetValue(data);
         if (cast[konec] == '+')
             kolekce.Add(data = Activator.CreateInstance(kolekce.GetType().GetGenericArguments()[0], karta.DataSpace));

@@ -95,7 +95,7 @@ namespace Alvilia.Aplikace
         public Adresa Sidlo { get; set; }
         public Subjekt PravniSubjekt { get; set; }
         public Firma Firma { get; set; }
-        public VazbaSubjektu VychoziVazba { get; set; }
+        public VazbaSubjektu VychoziVazba { get; set; } = new();
         public override string ThisString => Nazev ?? base.ThisString;
     }
 
