@@ -26,7 +26,7 @@ if (args.Length == 0)
 
 var puvodni = new HashSet<object>(new Session().Vse<XPBaseObject>(true), ReferenceEqualityComparer.Instance);
 var kroky = new Queue<string>(args);
-int zprav = 0, tisku = 0;
+var tisku = 0;
 AXForm.UzivatelDialogu = dialog =>
 {
     while (!dialog.Zavren && kroky.Count > 0)
@@ -64,11 +64,9 @@ void Krok(string krok, AXForm dialog)
     {
         Console.WriteLine($"  chyba: {chyba.GetBaseException().Message}");
     }
-    foreach (var zprava in SupervisorCore.Zpravy.Skip(zprav))
-        Console.WriteLine($"  zpráva: {zprava.Trim()}");
     foreach (var tisk in SupervisorCore.Tisky.Skip(tisku))
         Console.WriteLine($"  tisk: {tisk}");
-    (zprav, tisku) = (SupervisorCore.Zpravy.Count, SupervisorCore.Tisky.Count);
+    tisku = SupervisorCore.Tisky.Count;
     foreach (var (pole, hodnota) in texty ?? new())
         if (!Equals(pole.Data, hodnota) && pole.Name != krok.Split('=')[0])
             Console.WriteLine($"  {pole.Caption}: {pole.Data}");
