@@ -35,7 +35,6 @@ AXForm.UzivatelDialogu = dialog =>
 while (kroky.Count > 0)
     Krok(kroky.Dequeue(), null);
 
-new DatovyProstor().CommitChanges();
 var nove = new Session().Vse<XPBaseObject>(false).Where(o => !puvodni.Contains(o)).ToList();
 Console.WriteLine("Nové doklady:");
 foreach (var doklad in nove.OfType<Doklad>())
@@ -139,6 +138,11 @@ void Proved(string krok, AXForm form)
     if (krok.StartsWith("ukaž:") && form is FormEditovatelneData ukazovana && Cil(ukazovana, krok[5..], out var ukazany) is { } objekt)
     {
         Console.WriteLine($"  {krok[5..]} = {ukazany.GetValue(objekt)}");
+        return;
+    }
+    if (krok.StartsWith("skok:") && form is FormKarta skokova && Cil(skokova, krok[5..], out var skokovy) is DatovyObjekt odkud)
+    {
+        skokova.Skoc(odkud, skokovy.Name);
         return;
     }
     if (krok == "serializace" && form is FormData serializace)

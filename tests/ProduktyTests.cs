@@ -1,7 +1,6 @@
 using Alvilia.Aplikace;
 using Alvilia.Aplikace.Forms;
 using Aplex.Framework;
-using Aplex.Framework.Application;
 
 namespace Alvilia.ZalriVel.Testy;
 
@@ -72,17 +71,17 @@ public class ProduktyTests : Hostitel
     }
 
     [Fact]
-    public void KamSkocit_z_vybrane_hodnoty_skace_na_ni()
+    public void Skok_z_vybrane_hodnoty_otevre_jeji_kartu_z_parametru_nikam()
     {
-        var radek = Dej<Produkt>("20.113.001").HodnotyParametru.First();
+        var radek = Dej<Produkt>("20.113.001").HodnotyParametru.First(h => h.Parametr.Kod == "profile");
         var karta = Karta(Dej<Produkt>("20.113.001"));
-        var chovani = (ChovaniDatVAplikaci)SupervisorAlviliaCore.DejChovani(typeof(HodnotaParametruProduktu));
 
-        var rozhodnuti = chovani.KamSkocit(radek, "HodnotaVybrana", karta);
+        var detail = karta.Skoc(radek, "HodnotaVybrana");
 
-        Assert.Equal("HodnotaVybrana", rozhodnuti.Clen);
-        Assert.True(rozhodnuti.Skocit);
-        Assert.Null(chovani.KamSkocit(radek, "Parametr", karta));
+        Assert.Same(radek.HodnotaVybrana, Assert.IsType<FormKarta<PripustnaHodnotaParametruProduktu>>(detail).Data);
+        Assert.Same(detail, Aktualni);
+        Assert.Null(karta.Skoc(radek, "Parametr"));
+        Assert.Equal("Z Parametr není kam skočit", PosledniZprava);
     }
 
     [Fact]
@@ -122,11 +121,12 @@ public class ProduktyTests : Hostitel
         disk.KlicovaSlova = "disk 2295";
         Radek(disk, "width", "22");
         Radek(disk, "diameter", "9,5");
+        Radek(Novy("20.113.003"), "width", "295");
         S.CommitChanges();
 
         God("SolrozoZkontrolujKlicovaSlova");
 
-        Assert.Equal($"20.113.002 | 31580225{Environment.NewLine}", PosledniZprava);
+        Assert.Equal($"20.113.002 | 31580225{Environment.NewLine}20.113.003 | 295{Environment.NewLine}", PosledniZprava);
     }
 
     [Fact]

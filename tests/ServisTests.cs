@@ -1,4 +1,3 @@
-using System.Reflection;
 using Alvilia.Aplikace;
 using Alvilia.Aplikace.Forms;
 using Alvilia.Aplikace.Solrozo.Sestavy;
@@ -161,7 +160,6 @@ public class ServisTests : Hostitel
         var hotovo = new StavZakazky(S) { Kod = "2", Nazev = "Hotovo", Barva = 0xFF0000 };
         var zakazky = new[] { "Z1", "Z2", "Z3" }.Select(k => new ServisniZakazka(S) { Kod = k, Stav = prijato }).ToArray();
         S.CommitChanges();
-        typeof(ChovaniZakazekSolrozo).GetField("_KategorieDict", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 
         var kniha = Kniha<ServisniZakazka>(zakazky[0], zakazky[1]);
         var typ = Assert.Single(kniha.DejMenuTabulky().OfType<AXMenu>(), m => m.Caption == "Typ");

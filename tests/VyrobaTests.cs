@@ -58,7 +58,8 @@ public class VyrobaTests : Hostitel
         var dezen = new PripustnaHodnotaParametruProduktu(S) { Parametr = Dej<ParametrProduktu>("profile"), Hodnota = "DR2", Vyrobce = Dej<Vyrobce>("SOLROZO") };
         S.CommitChanges();
         var form = ZahajVyrobu(out _);
-        Vypln(form, "kostraProduktLookup", Kostra);
+        Vypln(form, "TxtBoxSerieIEAN", Kostra.Kod);
+        Assert.Same(Kostra, form.DejOvladac("kostraProduktLookup").Data);
         Vypln(form, "kostraDezenLookup", dezen);
         Assert.Equal("Položka protektoru bude založena", form.DejOvladac("TxtBoxProtektorNazev").Data);
         Vypln(form, "protektorSkladLookup", Dej<Sklad>("1"));
@@ -141,9 +142,11 @@ public class VyrobaTests : Hostitel
     public void Opravy_zapisou_pocty_oprav_na_prikaz_a_znovu_je_ukazou()
     {
         var vp = Prikaz(SystemovyStavVPEnum.Rozpracovan);
-        var kniha = Kniha<VyrobniPrikaz>(vp);
+        var jiny = Prikaz(SystemovyStavVPEnum.Rozpracovan);
+        var kniha = Kniha<VyrobniPrikaz>(jiny);
         Menu(kniha, "Opravy");
         var form = Assert.IsType<FormOpravyProtektor>(Aktualni);
+        Vypln(form, "TxtBoxCisloVP", vp.Cislo);
         Assert.Equal("315/80 R22,5 DR1", form.DejOvladac("TxtBoxProtektorNazev").Data);
         Vypln(form, "SpinPocetOpravA", 2);
         Vypln(form, "SpinPocetOpravD", 1);
@@ -152,9 +155,11 @@ public class VyrobaTests : Hostitel
 
         Assert.Equal(new[] { ("OPRZ", 2.0), ("OPRE", 0), ("OPRP", 0), ("OPRB", 1) },
             vp.PozadavkyNaProdukt.Where(p => p.Strana == DruhPrijemVydejEnum.PrijemNeboVydej).Select(p => (p.Produkt.Kod, p.PotvrzeneMnozstvi)));
+        Assert.Equal(2, jiny.PozadavkyNaProdukt.Count);
         Assert.Equal("SOLROZO - karta protektoru: VPP1", Assert.Single(SupervisorCore.Tisky));
         Assert.True(form.Zavren);
 
+        kniha.Vyber(vp);
         Menu(kniha, "Opravy");
         Assert.Equal(2, Aktualni.DejOvladac("SpinPocetOpravA").Data);
         Stiskni(Aktualni, "ButtonStorno");
@@ -181,9 +186,11 @@ public class VyrobaTests : Hostitel
     public void Odvod_vyroby_prijme_protektor_a_ukonci_prikaz()
     {
         var vp = Prikaz(SystemovyStavVPEnum.Realizovano);
-        var kniha = Kniha<VyrobniPrikaz>(vp);
-        Menu(kniha, "Odvod výroby");
+        var jiny = Prikaz(SystemovyStavVPEnum.Realizovano);
+        jiny.Zakazka.Odberatel = null;
+        Menu(Kniha<VyrobniPrikaz>(jiny), "Odvod výroby");
         var form = Aktualni;
+        Vypln(form, "TxtBoxCisloVP", vp.Cislo);
         Assert.Equal("Autodoprava Brno s.r.o.", form.DejOvladac("TxtBoxZakazkaOdberatel").Data);
         Vypln(form, "checkboxVytisknoutKartu", true);
         Stiskni(form, "ButtonZapsat");
@@ -193,6 +200,7 @@ public class VyrobaTests : Hostitel
         Assert.Equal((vp.Vyrobky.Single().Serie, "20", 2800m), (radek.Serie, radek.DP.Kod, radek.CenaNaklad));
         Assert.NotNull(vp.DatumDokonceni);
         Assert.Equal(vp.DatumDokonceni, vp.Zakazka.DatumUkonceni);
+        Assert.Null(jiny.DatumDokonceni);
         Assert.Equal(new[] { "VP2: VPP1", "VP1: VPP1" }, SupervisorCore.Tisky);
         Assert.True(form.Zavren);
         Assert.NotSame(form, Aktualni);

@@ -141,6 +141,20 @@ namespace Alvilia.Aplikace.Forms
                 .Where(c => c != null && c != Chovani).Distinct();
             return base.DejMenu().Concat(tabulky.SelectMany(c => c.DejMenuAkci(new AXColumnsView(this)))).ToList();
         }
+
+        public FormEditovatelneData Skoc(DatovyObjekt radek, string clen)
+        {
+            var rozhodnuti = (SupervisorCore.DejChovani(radek.DataType) as ChovaniDatVAplikaci)?.KamSkocit(radek, clen, this);
+            if (rozhodnuti?.Skocit != true || radek.DataType.GetProperty(rozhodnuti.Clen)?.GetValue(radek) is not IAXDataDescription cil)
+            {
+                SupervisorCore.ShowDialogMessage($"Z {clen} není kam skočit");
+                return null;
+            }
+            var detail = (FormEditovatelneData)ChovaniAplikace.DejFormDetailu(this, cil.DataType);
+            detail.Data = cil.GetDataObject(detail.DataSpace);
+            detail.Show();
+            return detail;
+        }
     }
 
     public class FormKarta<T> : FormKarta

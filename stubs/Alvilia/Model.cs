@@ -220,7 +220,7 @@ namespace Alvilia.Aplikace
     {
         public Produkt(Session s) : base(s) { }
         public string Nazev2 { get; set; }
-        public string KlicovaSlova { get; set; }
+        public string KlicovaSlova { get; set; } = "";
         public Typ2Produktu Typ2 { get; set; }
         public TypProduktu Typ { get; set; }
         public MaterialovaSkupina MS { get; set; }

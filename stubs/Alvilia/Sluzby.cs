@@ -27,13 +27,8 @@ namespace Alvilia.Aplikace
 
     public class AXKategorizaceInfoPodelTypu<TData, TKategorie> : AXCategorizationInfo
     {
-        public AXKategorizaceInfoPodelTypu(IAXInteractive prvek, CriteriaOperator kriterium)
-        {
-            Prvek = prvek;
-            Kriterium = kriterium;
-        }
+        public AXKategorizaceInfoPodelTypu(IAXInteractive prvek, CriteriaOperator kriterium) => Kriterium = kriterium;
 
-        public IAXInteractive Prvek { get; }
         public CriteriaOperator Kriterium { get; }
 
         public IEnumerable<IGrouping<object, TData>> Seskup(IEnumerable<TData> data) =>

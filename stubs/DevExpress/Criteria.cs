@@ -32,8 +32,8 @@ namespace DevExpress.Data.Filtering
                     result &= m.Groups[2].Success ? new NullOperator(m.Groups[1].Value).Not() : new NullOperator(m.Groups[1].Value);
                 else if ((m = Regex.Match(term, @"^\s*IsInstanceOfType\(\s*\[([^\]]+)\]\s*,\s*\?\s*\)\s*$", RegexOptions.IgnoreCase)).Success)
                     result &= new InstanceOfOperator(m.Groups[1].Value, parameters[parametr++]);
-                else if ((m = Regex.Match(term, @"^\s*\[([^\]]+)\]\s*(=|<>)\s*\?\s*$")).Success)
-                    result &= new BinaryOperator(m.Groups[1].Value, parameters[parametr++], m.Groups[2].Value == "=" ? BinaryOperatorType.Equal : BinaryOperatorType.NotEqual);
+                else if ((m = Regex.Match(term, @"^\s*\[([^\]]+)\]\s*=\s*\?\s*$")).Success)
+                    result &= new BinaryOperator(m.Groups[1].Value, parameters[parametr++], BinaryOperatorType.Equal);
                 else
                     throw new FormatException("Unsupported criteria: " + term);
             }

@@ -386,8 +386,6 @@ namespace DevExpress.Xpo.Metadata
     {
         public XPClassInfo(Type t) => ClassType = t;
         public Type ClassType { get; }
-        public string FullName => ClassType.FullName;
-        public string TableName => (XpoStore.TableOf(ClassType) ?? ClassType).Name;
     }
 }
 

@@ -95,7 +95,6 @@ namespace DevExpress.Xpo
         }
 
         public static bool StartsWith(string s, string value) => s != null && value != null && s.StartsWith(value);
-        public static bool EndsWith(string s, string value) => s != null && value != null && s.EndsWith(value);
         public static bool Contains(string s, string value) => s != null && value != null && s.Contains(value);
     }
 
