@@ -224,7 +224,10 @@ public class GodFunkceTests : Hostitel, IDisposable
             "20.113.001;315/80 R22,5 DR1;=\"B200\";;Sklad prodejny (2);;;Přeprava Čechy",
             "30.113.001;KVL;C300;;Výrobní sklad (1);;;",
             "40.113.999;KEX;D400;;Výrobní sklad (1);;;Zákazník",
-            "OPRZ;Záplata;E500;;Výrobní sklad (1);;;");
+            "OPRZ;Záplata;E500;;Výrobní sklad (1);;;",
+            "20.113.001;STP;F600;;Sklad bez kódu;;;",
+            "20.113.001;krátký",
+            "");
 
         God("ImportSeriiGTtrack");
 
@@ -242,7 +245,43 @@ public class GodFunkceTests : Hostitel, IDisposable
         var log = File.ReadAllText(@"c:\zrus\SerieSolrozo.log");
         Assert.Contains("Nenalezena položka pro kód 40.113.999", log);
         Assert.Contains("Produkt kódOPRZ Záplata - není členěn na výrobní čísla", log);
-        Assert.Contains("Pocet vět celkem4", log);
+        Assert.Contains($"Nenalezen sklad pro název sklad Sklad bez kódu - kód {Environment.NewLine}", log);
+        Assert.Equal(2, log.Split("chybí sloupce").Length - 1);
+        Assert.Contains("Pocet vět celkem5", log);
+    }
+
+    [Theory]
+    [InlineData("ImportSeriiGTtrack")]
+    [InlineData("OpravImportSeriiGTtrack")]
+    public void Import_serii_bez_souboru_oznami_chybu(string funkce)
+    {
+        Rada<Prijemka>("PS", 2019);
+        S.CommitChanges();
+
+        God(funkce);
+
+        Assert.Contains("Neočekávaná chyba při načtení: ", PosledniZprava);
+        Assert.Empty(Nove<Prijemka>());
+    }
+
+    static string Sloupce(string kod, string cislo, string stara, string nova) =>
+        $"{kod};název;=\"{cislo}\";;Výrobní sklad (1);;;zákazník" + string.Concat(Enumerable.Repeat(";", 14)) + $";{stara};{nova}";
+
+    [Fact]
+    public void OpravImportSeriiGTtrack_pri_chybe_radku_nesmaze_puvodni_import()
+    {
+        Rada<Prijemka>("PS", 2019);
+        var import = Doklad<Prijemka>(1, DateTime.Today, Dej<RadaDokladu>("PS"));
+        var puvodni = new[] { Radek(import, Protektor, 1, "01", serie: new Serie(S) { Produkt = Protektor, Cislo = "A100" }),
+            Radek(import, Protektor, -1, "01", serie: new Serie(S) { Produkt = Protektor, Cislo = "999999" }) };
+        S.CommitChanges();
+        Csv(@"c:\zrus\SerieSolrozo.csv", Sloupce("20.113.001", "A100", "", "K1"), Sloupce("20.113.001", "X999", "", "K2"));
+
+        God("OpravImportSeriiGTtrack");
+
+        Assert.Contains("Neočekávaná chyba při načtení: ", PosledniZprava);
+        Assert.Equal(puvodni, S.Query<PohybProduktu>().Where(p => p.Doklad == import));
+        Assert.Same(import, Assert.Single(Nove<Prijemka>()));
     }
 
     [Fact]
@@ -256,8 +295,6 @@ public class GodFunkceTests : Hostitel, IDisposable
         var puvodni = new[] { Radek(import, Protektor, 1, "01", serie: a100), Radek(import, Protektor, -1, "01", serie: pum),
             Radek(import, Protektor, 1, "01", serie: b200), Radek(import, Protektor, -1, "01", serie: pum) };
         S.CommitChanges();
-        string Sloupce(string kod, string cislo, string stara, string nova) =>
-            $"{kod};název;=\"{cislo}\";;Výrobní sklad (1);;;zákazník" + string.Concat(Enumerable.Repeat(";", 14)) + $";{stara};{nova}";
         Csv(@"c:\zrus\SerieSolrozo.csv", Sloupce("20.113.001", "A100", "", "=\"K1\""), Sloupce("20.113.001", "B200", "K0", "K2"),
             Sloupce("40.113.001", "A100", "", "K3"));
 
@@ -314,12 +351,13 @@ public class GodFunkceTests : Hostitel, IDisposable
         Radek(zHS, Kex, 1, "80");
         Doklad<Prijemka>(7, new DateTime(2017, 11, 4)).HS_Obj = "GT7";
         var pozdejsi = Prevod(Kex, Doklad<DodaciList>(8, new DateTime(2018, 1, 2)), Doklad<Prijemka>(8, new DateTime(2018, 1, 2)));
+        Prevod(Kex, Doklad<DodaciList>(9, new DateTime(2017, 11, 5)), Doklad<Prijemka>(8, new DateTime(2017, 11, 5)));
         S.CommitChanges();
 
         God("OpravaPrevodekSolrozo");
 
         Assert.Equal("OK", PosledniZprava);
-        Assert.Equal($"VY 5 PRzVAZBY 5  PRzHSOBJ0{Environment.NewLine}", File.ReadAllText(@"c:\zrus\VydejkyOK.txt"));
+        Assert.Equal($"VY 5 PRzVAZBY 5  PRzHSOBJ0{Environment.NewLine}VY 9 PRzVAZBY 8  PRzHSOBJ0{Environment.NewLine}", File.ReadAllText(@"c:\zrus\VydejkyOK.txt"));
         Assert.Equal($"VY 6 GT GT6{Environment.NewLine}", File.ReadAllText(@"c:\zrus\VydejkyCHYBA.txt"));
         Assert.Same(pozdejsi.Item1, Assert.Single(S.Query<VazbaRadkuPrevodky>()).Vydej);
     }
@@ -398,16 +436,37 @@ public class GodFunkceTests : Hostitel, IDisposable
         Radek(vy, vyprodany, 2, "80", 50, sklad: sklad);
         Radek(pr, Kex, 4, "01", 1000, sklad: sklad);
         Radek(Doklad<Prijemka>(2, new DateTime(2019, 1, 10)), zl, 10, "01", 100, sklad: sklad);
+        Radek(Doklad<Prijemka>(3, new DateTime(2018, 12, 31, 10, 0, 0)), zl, 1, "01", 100, sklad: sklad);
         S.CommitChanges();
 
         God("OpravZlosyny");
 
         var ps = Assert.Single(Nove<Prijemka>(), p => p.Rada == rada);
         Assert.Equal(new DateTime(2018, 12, 31), ps.Datum);
-        Assert.Equal(new[] { "ZL01 Z1 -3 -300", "DM3 8 3 300" }, ps.PohybyProduktu.Select(p => $"{p.Produkt.Kod} {p.Sklad.Kod} {p.Mnozstvi} {p.CastkaNaklad}"));
+        Assert.Equal(new[] { "ZL01 Z1 -4 -400", "DM3 8 4 400" }, ps.PohybyProduktu.Select(p => $"{p.Produkt.Kod} {p.Sklad.Kod} {p.Mnozstvi} {p.CastkaNaklad}"));
         Assert.Equal("8", sluzba.MS.Kod);
         Assert.Equal("3", zl.MS.Kod);
         Assert.Contains("Pocet vět celkem1", File.ReadAllText(@"c:\zrus\ZlosyniSolrozo.log"));
+    }
+
+    [Fact]
+    public void OpravZlosyny_bez_drobneho_materialu_nebo_pri_chybe_nic_nezapise_a_oznami_to()
+    {
+        var rada = Rada<Prijemka>("PS", 2018);
+        var sklad = new Sklad(S) { Kod = "Z1", Skupina = new SkupinaSkladu(S) { Kod = "G" } };
+        Radek(Doklad<Prijemka>(1, new DateTime(2018, 6, 1)), Novy("ZL01", ms: "3"), 5, "01", 100, sklad: sklad);
+        S.CommitChanges();
+
+        God("OpravZlosyny");
+        Assert.Equal("Nenalezena položka Drobný materiál ZL 3", PosledniZprava);
+        Assert.DoesNotContain(Nove<Prijemka>(), p => p.Rada == rada);
+
+        Novy("DM3", "Drobný materiál ZL 3");
+        DP("01").Kod = "02";
+        S.CommitChanges();
+        God("OpravZlosyny");
+        Assert.Contains("Neočekávaná chyba při načtení: ", PosledniZprava);
+        Assert.DoesNotContain(Nove<Prijemka>(), p => p.Rada == rada);
     }
 
     [Fact]

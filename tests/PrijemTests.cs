@@ -78,18 +78,30 @@ public class PrijemTests : Hostitel
         Assert.Empty(SupervisorCore.Tisky);
     }
 
-    [Fact]
-    public void Prijem_protektoru_bez_rady_strediska_oznami_chybu_a_nic_neulozi()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Prijem_protektoru_bez_rady_strediska_oznami_chybu_a_nic_neulozi(bool uzivatelBezRole)
     {
         Dej<Stredisko>("S1").KodRadyPR = "XX";
+        if (uzivatelBezRole)
+            Uzivatel.PrihlasenehyUzivatel.Role = null;
         var form = OtevriPrijem(out _);
         Vypln(form, "LookupSubjekt", Dej<Firma>("ODB1"));
         VyplnKostru(form);
+        Vypln(form, "checkboxZalozitZakazku", true);
         Stiskni(form, "ButtonZapsat");
 
-        Assert.StartsWith("Nenalezena řada pro příjemky s kódem XX", PosledniZprava);
+        Assert.Equal($"Nenalezena řada pro příjemky s kódem {(uzivatelBezRole ? "" : "XX")}{Environment.NewLine}", PosledniZprava);
+        Assert.False(form.Zavren);
         Assert.Empty(Nove<Prijemka>());
         Assert.Empty(Nove<Serie>());
+
+        Dej<Stredisko>("S1").KodRadyPR = "PR";
+        Uzivatel.PrihlasenehyUzivatel.Role = Dej<Role>("VYROBA");
+        Stiskni(form, "ButtonZapsat");
+        Assert.True(form.Zavren);
+        Assert.Single(Nove<VyrobniZakazka>());
     }
 
     [Fact]
@@ -204,6 +216,15 @@ public class PrijemTests : Hostitel
         var radek = Ocen("21.113.001", rozmer + " DR1");
         Assert.Equal((cena, sleva), (radek.CenaVynos, radek.Sleva));
         Assert.Equal(AXMath.Round(cena * (100 - (decimal)sleva) / 100, 2), radek.CastkaVynos);
+    }
+
+    [Theory]
+    [InlineData("AB")]
+    [InlineData(null)]
+    public void Cena_protektoru_s_kratkym_nebo_zadnym_kodem_podle_ceniku(string kod)
+    {
+        var radek = Ocen(kod, "315/80 R22,5 DR1");
+        Assert.Equal((4000m, 65f), (radek.CenaVynos, radek.Sleva));
     }
 
     [Fact]

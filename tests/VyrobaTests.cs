@@ -182,6 +182,20 @@ public class VyrobaTests : Hostitel
         Assert.False(form.Zavren);
     }
 
+    [Theory]
+    [InlineData("Opravy")]
+    [InlineData("Odvod výroby")]
+    public void Opravy_a_odvod_z_knihy_bez_vybraneho_prikazu_cekaji_na_cislo(string akce)
+    {
+        var kniha = Kniha<VyrobniPrikaz>();
+        var vp = Prikaz(SystemovyStavVPEnum.Realizovano);
+        Menu(kniha, akce);
+        var form = Aktualni;
+        Assert.NotSame(kniha, form);
+        Vypln(form, "TxtBoxCisloVP", vp.Cislo);
+        Assert.Equal("315/80 R22,5 DR1", form.DejOvladac("TxtBoxProtektorNazev").Data);
+    }
+
     [Fact]
     public void Odvod_vyroby_prijme_protektor_a_ukonci_prikaz()
     {

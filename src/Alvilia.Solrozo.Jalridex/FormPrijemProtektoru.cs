@@ -287,7 +287,7 @@ namespace Alvilia.ZalriVel
 
                         if (zapsano)
                         {
-                            string kodrada = stredisko.KodRadyPR;
+                            string kodrada = stredisko?.KodRadyPR;
                             Sklad sklad = null;
                             if (skladLookup.Data is Sklad)
                             {
@@ -298,6 +298,7 @@ namespace Alvilia.ZalriVel
                             data.Add(new DataProPrijemKosterSolrozo() { Kostra = kostra, Dezen = dezen, Kusu = (int)SpinPocetVyrobku.Data, PocetCyklu = 1, Sklad = sklad });
                             data.Add(new DataProPrijemKosterSolrozo() { Kostra = kostra, Dezen = dezen, Kusu = (int)SpinPocetVyrobku1.Data, PocetCyklu = 2, Sklad = sklad });
                             data.Add(new DataProPrijemKosterSolrozo() { Kostra = kostra, Dezen = dezen, Kusu = (int)SpinPocetVyrobku2.Data, PocetCyklu = 3, Sklad = sklad });
+                            zapsano = false;
                             var prijemka = BLSolrozo.VytvorPRkVZnaKostry(subjekt, zakazka, kodrada, System.DateTime.Now, data, ref messageS);
                         
                             if (prijemka != null)
@@ -322,6 +323,10 @@ namespace Alvilia.ZalriVel
 
                         
 
+                            }
+                            else
+                            {
+                                prostor.Cancel();
                             }
                         }
 

@@ -61,7 +61,7 @@ public partial class BLSolrozo
 
                                 if (String.IsNullOrWhiteSpace(kodVyrobce))
                                 {
-                                    reportZaznamu += String.Format("Řádek číslo {0} - nezadán výrobce", cisloRadku);
+                                    reportZaznamu += String.Format("Řádek číslo {0} - nezadán výrobce{1}", cisloRadku, Environment.NewLine);
                                     chyb++;
                                     continue;
                                 }

@@ -109,7 +109,7 @@ public partial class BLSolrozo
 				{
 
 					var vazby2delete = from x in prostor.Query<VazbaRadkuPrevodky>()
-									   where x.Vydej.Doklad.Cislo == kont.VydejPrijemkaZVazby
+									   where x.Vydej.Doklad.Oid == kont.VydejkaOid && x.Prijem.Doklad.Cislo == kont.VydejPrijemkaZVazby
 									   select x;
 
 					foreach(VazbaRadkuPrevodky vaz in vazby2delete)

@@ -74,7 +74,7 @@ namespace Alvilia.ZalriVel
                                     (p.Produkt.Kod.Substring(0, 2) == "ZL" || p.Produkt.Kod.Substring(0, 3) == "80.") &&
                                     !p.NeskladovyPohyb &&
                                     p.Produkt.JeSkladovaPolozka &&
-                                    p.Doklad.Datum <= datum)
+                                    p.Doklad.Datum.Date <= datum)
                                 .GroupBy(p => new { ProduktOid = p.Produkt.Oid, SkladOid = p.Sklad.Oid })
                                 .Select(g => g) // Zachová celou skupinu pro další filtraci
                                 .Where(g => g.Sum(x => x.Strana == DruhPrijemVydejEnum.Prijem ? x.Mnozstvi : -x.Mnozstvi) != 0)
@@ -181,6 +181,11 @@ namespace Alvilia.ZalriVel
                             foreach (var item in polozkyNoveDoladu)
                             {
                                 Produkt polozkaHEHEHE = ax.Query<Produkt>().Where(x => x.Nazev == $"Drobný materiál ZL {item.kodMS}").FirstOrDefault();
+                                if (polozkaHEHEHE == null)
+                                {
+                                    SupervisorCore.ShowDialogMessage($"Nenalezena položka Drobný materiál ZL {item.kodMS}", "");
+                                    return;
+                                }
                                 PohybProduktu polPrijemTaraz = new PohybProduktu(ax);
                                 dklPR.PohybyProduktu.Add(polPrijemTaraz);
                                 polPrijemTaraz.Strana = DruhPrijemVydejEnum.Prijem;
@@ -221,6 +226,7 @@ namespace Alvilia.ZalriVel
                     catch (Exception ex)
                     {
                         log += $"Neočekávaná chyba při načtení: {ex.Message}{Environment.NewLine}";
+                        SupervisorCore.ShowDialogMessage(log, "");
                     }
                 }
             }

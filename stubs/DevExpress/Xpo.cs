@@ -2,7 +2,6 @@
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using DevExpress.Xpo.Metadata;
 
 namespace DevExpress.Xpo
@@ -130,18 +129,6 @@ namespace DevExpress.Xpo
             }
         }
 
-        internal static int DeleteByName(string className, int key)
-        {
-            static bool NameMatch(Type t, string name)
-            {
-                for (; t != null; t = t.BaseType)
-                    if (string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase)) return true;
-                return false;
-            }
-            lock (Sync)
-                return stored.Values.Sum(list => list.RemoveAll(o => o is XPObject x && x.Oid == key && NameMatch(o.GetType(), className)));
-        }
-
         internal static void Clear()
         {
             lock (Sync)
@@ -212,13 +199,6 @@ namespace DevExpress.Xpo
         {
             foreach (var o in objects.Cast<object>().ToList())
                 (o as XPBaseObject)?.Delete();
-        }
-
-        public object ExecuteScalar(string sql)
-        {
-            var m = Regex.Match(sql ?? "", @"^\s*DELETE\s+FROM\s+[\[""]?(\w+)[\]""]?\s+WHERE\s+[\[""]?oid[\]""]?\s*=\s*(\d+)\s*;?\s*$", RegexOptions.IgnoreCase);
-            if (!m.Success) throw new NotSupportedException("Unsupported SQL: " + sql);
-            return XpoStore.DeleteByName(m.Groups[1].Value, int.Parse(m.Groups[2].Value));
         }
 
         public virtual void CommitChanges() => XpoStore.Commit();

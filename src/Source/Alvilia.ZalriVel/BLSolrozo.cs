@@ -65,7 +65,7 @@ namespace Alvilia.ZalriVel
 
                 if (cp != null && cp.Cena > 0)
                 {
-                    if (produkt.Kod.Substring(0, 3) == "21.") //bez vnitřní pneumatiky (pro LR a impor)
+                    if (produkt.Kod?.StartsWith("21.") == true) //bez vnitřní pneumatiky (pro LR a impor)
                     {
                         var name = produkt.Nazev;
 

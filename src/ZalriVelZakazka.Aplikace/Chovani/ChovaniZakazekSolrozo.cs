@@ -100,16 +100,17 @@ public class ChovaniZakazekSolrozo : ChovaniDatVAplikaci
         {
             if (_KategorieDict == null)
             {
-                _KategorieDict = new Dictionary<int, Tuple<string, System.Drawing.Image>>();
+                var kategorie = new Dictionary<int, Tuple<string, System.Drawing.Image>>();
                 using (Session ses = SupervisorCore.GetSession())
                 {
                     foreach (var itm in ses.Query<StavZakazky>())
                     {
-                        _KategorieDict.Add(itm.Oid,
+                        kategorie.Add(itm.Oid,
                         new Tuple<string, System.Drawing.Image>(itm.Nazev,
                         Supervisor.SmallImages.GetColorImage(itm.Barva.ToColor(), 255)));
                     }
                 }
+                _KategorieDict = kategorie;
             }
             return _KategorieDict;
         }

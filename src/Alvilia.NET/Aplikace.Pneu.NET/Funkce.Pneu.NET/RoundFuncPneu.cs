@@ -77,7 +77,7 @@ namespace Alvilia.ZalriVel
 
                 XPCollection<CenaProduktu> ceny = new XPCollection<CenaProduktu>(ds,true);
 
-                foreach (PohybProduktu item in ds.Query<PohybProduktu>().Where(x => x.DP.Kod == "20" && x.Doklad != null && x.Doklad.ThisString.Substring(0, 2) == "PE"))
+                foreach (PohybProduktu item in ds.Query<PohybProduktu>().Where(x => x.DP.Kod == "20" && x.Doklad != null && x.Doklad.ThisString.Substring(0, 2) == "PE" && x.Produkt != null))
                 {
                     decimal cenaVyroby = 0m;
                     float sleva = 0;
@@ -86,7 +86,7 @@ namespace Alvilia.ZalriVel
 
                     if (cenapr != null)
                     {
-                        if (item.Produkt.Kod.Substring(0, 3) == "21.")
+                        if (item.Produkt.Kod?.StartsWith("21.") == true)
                         {
                             var nazev = item.Produkt.Nazev;
                             if (nazev.Contains("R16") || nazev.Contains("R17") || nazev.Contains("R18") || (nazev.Contains("R19") && !nazev.Contains("R19,5")))
@@ -177,7 +177,7 @@ namespace Alvilia.ZalriVel
             {
                  string chyby = "";
 
-                foreach (PohybProduktu item in ds.Query<PohybProduktu>().Where(x => x.DP.Kod == "20" && x.Doklad != null && x.Doklad.ThisString.Substring(0, 2) == "PE" ))
+                foreach (PohybProduktu item in ds.Query<PohybProduktu>().Where(x => x.DP.Kod == "20" && x.Doklad != null && x.Doklad.ThisString.Substring(0, 2) == "PE" && x.Produkt != null))
                 {
                     NastavVyrobniCenuProtektoru(item);
                 }

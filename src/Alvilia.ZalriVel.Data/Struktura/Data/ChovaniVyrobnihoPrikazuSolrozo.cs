@@ -61,7 +61,7 @@ namespace Alvilia.ZalriVel.Data
             {
                 if (await new UlohaOdvodVyrobyProtektor().RunEx() is FormOdvodVyrobyProtektor f)
                 {
-                    int vp = (int)form.FocusedDataObject?.Key;
+                    int vp = (int)(form.FocusedDataObject?.Key ?? 0);
                     f.oidVP = vp;
                     f.formkreloadu = form;
                     f.Show();
@@ -78,7 +78,7 @@ namespace Alvilia.ZalriVel.Data
             {
                 if (await new UlohaOpravyProtektor().RunEx() is FormOpravyProtektor f)
                 {
-                    int vp = (int)form.FocusedDataObject?.Key;
+                    int vp = (int)(form.FocusedDataObject?.Key ?? 0);
                     f.oidVP = vp;
                     f.formkreloadu = form;
                     f.Show();

@@ -97,6 +97,13 @@ namespace Alvilia.ZalriVel
 
                                 string[] radkovy_oddil = radek.Split(new string[] { ";" }, StringSplitOptions.None);
                                 
+                                if (radkovy_oddil.Length < 8)
+                                {
+                                    log += $"Řádek číslo {radek_cislo} - chybí sloupce" + Environment.NewLine;
+                                    radek_chyb++;
+                                    continue;
+                                }
+
                                 radkova_polozka = radkovy_oddil[0];
                                 radekNazev = radkovy_oddil[1];
                                 evidencni_cislo = radkovy_oddil[2];
@@ -110,6 +117,7 @@ namespace Alvilia.ZalriVel
                                     continue;
                                 }
                                       
+                                kod_skladu = "";
                                 int kod1 = nazev_skladu.IndexOf("(");
                                 int kod2 = nazev_skladu.IndexOf(")");
 
@@ -191,7 +199,7 @@ namespace Alvilia.ZalriVel
 
                                             XPCollection<HodnotaParametruProduktu> hodnoty = serieVCTyreId.HodnotyParametru;
 
-                                            HodnotaParametruProduktu par1 = new HodnotaParametruProduktu(space);
+                                            HodnotaParametruProduktu par1 = hodnoty.FirstOrDefault(x => x.Parametr != null && x.Parametr.Oid == parametrDezenOid) ?? new HodnotaParametruProduktu(space);
                                             par1.Parametr= space.Query<ParametrProduktu>().FirstOrDefault(x => x.Oid == parametrDezenOid);
                                             par1.HodnotaVybrana = pripustHodnoty;
                                             hodnoty.Add(par1);
@@ -277,6 +285,7 @@ namespace Alvilia.ZalriVel
                 catch (Exception ex)
                 {
                     log += $"Neočekávaná chyba při načtení: {ex.Message}" + Environment.NewLine;
+                    ShowDialogMessage(log, "", AXDialogButtons.OK);
                     return;
                 }
             }
@@ -358,6 +367,13 @@ namespace Alvilia.ZalriVel
 
                                 string[] radkovy_oddil = radek.Split(new string[] { ";" }, StringSplitOptions.None);
 
+                                if (radkovy_oddil.Length < 24)
+                                {
+                                    log += $"Řádek číslo {radek_cislo} - chybí sloupce" + Environment.NewLine;
+                                    radek_chyb++;
+                                    continue;
+                                }
+
                                 radkova_polozka = radkovy_oddil[0];
                                 evidencni_cislo = radkovy_oddil[2];
                                 nazev_skladu = radkovy_oddil[4];
@@ -373,6 +389,7 @@ namespace Alvilia.ZalriVel
                                     continue;
                                 }
 
+                                kod_skladu = "";
                                 int kod1 = nazev_skladu.IndexOf("(");
                                 int kod2 = nazev_skladu.IndexOf(")");
 
@@ -447,15 +464,8 @@ namespace Alvilia.ZalriVel
                                     continue;
                                 }
 
-                                using (Session session = SupervisorCore.GetSession())
-                                {
-                                    session.ExecuteScalar
-                                         ($"DELETE FROM PohybProduktu WHERE oid={pohybVydej.Oid}");
-
-
-                                    session.ExecuteScalar
-                                        ($"DELETE FROM PohybProduktu WHERE oid={pohybPrijem.Oid}");
-                                }
+                                pohybVydej.Delete();
+                                pohybPrijem.Delete();
                                     
 
                                 PohybProduktu pohybPUMv = new PohybProduktu(space);
@@ -491,6 +501,7 @@ namespace Alvilia.ZalriVel
                 catch (Exception ex)
                 {
                     log += $"Neočekávaná chyba při načtení: {ex.Message}" + Environment.NewLine;
+                    ShowDialogMessage(log, "", AXDialogButtons.OK);
                     return;
                 }
             }

@@ -72,7 +72,7 @@ public class ChovaniVyrobniZakazkySolrozo : ChovaniVyrobniZakazky
         var editor = ChovaniAplikace.DejFormDetailu(form,typeof(Alvilia.Aplikace.Prijemka)) as FormDokladPrijemka ;
         if (editor != null)
         {
-          editor.Parameters.Add(new NamedParameter() { Name = "klicZakazkyKNacteni", Value = form.FocusedDataObject.Key });
+          editor.Parameters.Add(new NamedParameter() { Name = "klicZakazkyKNacteni", Value = form.FocusedDataObject?.Key });
           editor.Poridit();
           editor.Show();
         }

@@ -327,6 +327,10 @@ public class FormOdvodVyrobyProtektor : FormAlvilia
       }
 
     }
+    else
+    {
+      TxtBoxProtektorNazev.Data = TxtBoxSkladKod.Data = TxtBoxSkladNazev.Data = TxtBoxZakazkaOdberatel.Data = "";
+    }
   }
 
   public override string GetCaption()
