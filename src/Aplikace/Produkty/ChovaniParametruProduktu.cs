@@ -52,9 +52,8 @@ public class ChovaniParametruProduktuSolrozo : ChovaniParametruProduktu
 
 	public override void NastavHledacek(HledacekInfo info, IAXInteractive zPrvku, string jakoClen, IAXDataDescription data)
 	{
-		if (jakoClen == "HodnotaVybrana" && data is HodnotaParametruProduktu)
+		if (jakoClen == "HodnotaVybrana" && data is HodnotaParametruProduktu hodnota)
 		{
-			var hodnota = (HodnotaParametruProduktu)data;
 			if (hodnota.Parametr != null)
 			{
 				info.Criteria = new BinaryOperator("Parametr.Oid", hodnota.Parametr.Oid);
@@ -93,14 +92,14 @@ public class ChovaniParametruProduktuSolrozo : ChovaniParametruProduktu
 	public override List<AXMenuItem> DejMenuAkci(IAXInteractive proPrvek)
 	{
 		var result = base.DejMenuAkci(proPrvek);
-		if (proPrvek.Form is FormKarta && ((FormKarta)proPrvek.Form).FocusedDataObject is Produkt)
+		if (proPrvek.Form is FormKarta karta && karta.FocusedDataObject is Produkt)
 		{
 			var btnPridejParametryKategorie = new AXMenuButton(proPrvek.Form);
 			btnPridejParametryKategorie.Caption = "Vygeneruj podle zatřízení do kategorii";
 			btnPridejParametryKategorie.ImageName = "Wizard";
-			btnPridejParametryKategorie.Data = ((FormKarta)proPrvek.Form).FocusedDataObject;
+			btnPridejParametryKategorie.Data = karta.FocusedDataObject;
 			btnPridejParametryKategorie.Clicked += Button_Clicked;
-			btnPridejParametryKategorie.Enabled = !((FormKarta)proPrvek.Form).ReadOnly;
+			btnPridejParametryKategorie.Enabled = !karta.ReadOnly;
 			result.Add(btnPridejParametryKategorie);
 		}
 		return result;
@@ -108,12 +107,11 @@ public class ChovaniParametruProduktuSolrozo : ChovaniParametruProduktu
 
 	void Button_Clicked(object? sender, EventArgs e)
 	{
-		if (sender is AXMenuItem)
+		if (sender is AXMenuItem btn)
 		{
-			var btn = (AXMenuItem)sender;
-			if (btn.Data is Produkt)
+			if (btn.Data is Produkt produkt)
 			{
-				((Produkt)btn.Data).PridejParametryKategorie();
+				produkt.PridejParametryKategorie();
 			}
 		}
 	}

@@ -16,37 +16,37 @@ namespace Alvilia.ZalriVel.Data
         public override List<AXMenuItem> DejMenuAkci(IAXInteractive proPrvek)
         {
             var items = base.DejMenuAkci(proPrvek);
-            if ((proPrvek.Form is FormKniha a) && a.DataType == typeof(VyrobniPrikaz))
+            if ((proPrvek.Form is FormKniha kniha) && kniha.DataType == typeof(VyrobniPrikaz))
             {
-                var xx = new AXMenuButton(proPrvek.Form)
+                var tlacitkoZahajitVyrobu = new AXMenuButton(proPrvek.Form)
                 {
                     Caption = "Zahájit výrobu",
                     Enabled = true,
                     ImageName = "Replace",
                     ImageVisibility = AXControl.AXImageVisibilityEnum.Both
                 };
-                xx.Clicked += TlacitkoNovyVPpodleKostry_Clicked;
-                items.Add(xx);
+                tlacitkoZahajitVyrobu.Clicked += TlacitkoNovyVPpodleKostry_Clicked;
+                items.Add(tlacitkoZahajitVyrobu);
 
-                var op = new AXMenuButton(proPrvek.Form)
+                var tlacitkoOpravy = new AXMenuButton(proPrvek.Form)
                 {
                     Caption = "Opravy",
                     Enabled = true,
                     ImageName = "LoadPageSetup",
                     ImageVisibility = AXControl.AXImageVisibilityEnum.Both
                 };
-                op.Clicked += TlacitkOpravyVPpodleKostry_Clicked;
-                items.Add(op);
+                tlacitkoOpravy.Clicked += TlacitkOpravyVPpodleKostry_Clicked;
+                items.Add(tlacitkoOpravy);
 
-                var zz = new AXMenuButton(proPrvek.Form)
+                var tlacitkoOdvodVyroby = new AXMenuButton(proPrvek.Form)
                 {
                     Caption = "Odvod výroby",
                     Enabled = true,
                     ImageName = "Apply",
                     ImageVisibility = AXControl.AXImageVisibilityEnum.Both
                 };
-                zz.Clicked += TlacitkoUkoncitVyrobu_Clicked;
-                items.Add(zz);
+                tlacitkoOdvodVyroby.Clicked += TlacitkoUkoncitVyrobu_Clicked;
+                items.Add(tlacitkoOdvodVyroby);
             }
 
 
@@ -61,8 +61,7 @@ namespace Alvilia.ZalriVel.Data
             {
                 if (await new UlohaOdvodVyrobyProtektor().RunEx() is FormOdvodVyrobyProtektor f)
                 {
-                    int vp = (int)(form.FocusedDataObject?.Key ?? 0);
-                    f.oidVP = vp;
+                    f.oidVP = (int)(form.FocusedDataObject?.Key ?? 0);
                     f.formkreloadu = form;
                     f.Show();
                 }
@@ -78,8 +77,7 @@ namespace Alvilia.ZalriVel.Data
             {
                 if (await new UlohaOpravyProtektor().RunEx() is FormOpravyProtektor f)
                 {
-                    int vp = (int)(form.FocusedDataObject?.Key ?? 0);
-                    f.oidVP = vp;
+                    f.oidVP = (int)(form.FocusedDataObject?.Key ?? 0);
                     f.formkreloadu = form;
                     f.Show();
                 }
@@ -88,10 +86,9 @@ namespace Alvilia.ZalriVel.Data
 
         private async void TlacitkoNovyVPpodleKostry_Clicked(object sender, EventArgs e)
         {
-            if (sender is AXMenuItem)
+            if (sender is AXMenuItem polozkamenu)
             {
 
-                AXMenuItem polozkamenu = (AXMenuItem)sender;
                 FormData form = (FormData)polozkamenu.Form;
                 if (await new UlohaNovyVPnaProtektor().RunEx() is FormNovyVPnaProtektor f)
                 {
