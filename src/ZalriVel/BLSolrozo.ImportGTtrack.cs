@@ -13,7 +13,6 @@ using DevExpress.Xpo.Metadata;
 using System.IO;
 
 using DevExpress.Data.Filtering;
-using System.Net.NetworkInformation;
 
 
 namespace Alvilia.ZalriVel
@@ -61,16 +60,14 @@ namespace Alvilia.ZalriVel
 
                     Doklad doklad = Doklad.Poridit(rada);
 
-                    if (doklad is Prijemka)
+                    if (doklad is Prijemka prijemka)
                     {
-                        Prijemka prijemka = (Prijemka)doklad;
-
                         prijemka.Datum = datum;
 
                         using (StreamReader sr = new StreamReader(zdrojovysoubor, Encoding.GetEncoding(1250)))
                         {
                             string radek;
-                            bool naplneno = true;
+                            bool prvniRadek = true;
 
                             string radkova_polozka = "";
                             string radekNazev = "";
@@ -83,15 +80,13 @@ namespace Alvilia.ZalriVel
                             int radek_cislo = 0;
                             int radek_chyb = 0;
 
-                            int parametrDezenOid = 0;
-
-                            parametrDezenOid = space.Query<ParametrProduktu>().FirstOrDefault(x => x.Kod == "profile")?.Oid ?? 0;
+                            int parametrDezenOid = space.Query<ParametrProduktu>().FirstOrDefault(x => x.Kod == "profile")?.Oid ?? 0;
 
                             while ((radek = sr.ReadLine()) != null)
                             {
-                                if (naplneno)
+                                if (prvniRadek)
                                 {
-                                    naplneno = false;
+                                    prvniRadek = false;
                                     continue;
                                 }
 
@@ -335,16 +330,14 @@ namespace Alvilia.ZalriVel
 
                     Doklad doklad = Doklad.Poridit(rada);
 
-                    if (doklad is Prijemka)
+                    if (doklad is Prijemka prijemka)
                     {
-                        Prijemka prijemka = (Prijemka)doklad;
-
                         prijemka.Datum = datum;
 
                         using (StreamReader sr = new StreamReader(zdrojovysoubor, Encoding.GetEncoding(1250)))
                         {
                             string radek;
-                            bool naplneno = true;
+                            bool prvniRadek = true;
 
                             string radkova_polozka = "";
                             string evidencni_cislo = "";
@@ -359,9 +352,9 @@ namespace Alvilia.ZalriVel
 
                             while ((radek = sr.ReadLine()) != null)
                             {
-                                if (naplneno)
+                                if (prvniRadek)
                                 {
-                                    naplneno = false;
+                                    prvniRadek = false;
                                     continue;
                                 }
 

@@ -270,7 +270,7 @@ public partial class BLSolrozo
 
         DatovyProstor prostor = kostra.DatovyProstor;
 
-        Mena amer = prostor.Session.GetObjectByKey<Mena>(Mena.OidNarodniMeny);
+        Mena narodniMena = prostor.Session.GetObjectByKey<Mena>(Mena.OidNarodniMeny);
 
         RadaDokladu radaVY = RadaDokladu.DejRadu(typeof(Vydejka), UcetniRok.DejRokProDatum(datum, prostor), kodRadyVY,
             prostor);
@@ -319,7 +319,7 @@ public partial class BLSolrozo
 
         DatovyProstor prostor = vp.DatovyProstor;
 
-        Mena amer = prostor.Session.GetObjectByKey<Mena>(Mena.OidNarodniMeny);
+        Mena narodniMena = prostor.Session.GetObjectByKey<Mena>(Mena.OidNarodniMeny);
 
         RadaDokladu radaPR = RadaDokladu.DejRadu(typeof(Prijemka), UcetniRok.DejRokProDatum(datum, prostor), kodRadyPR,
             prostor);
