@@ -7,7 +7,6 @@ using Alvilia.Aplikace;
 using Alvilia.Aplikace.Forms;
 
 
-using System.ComponentModel;
 
 namespace Alvilia.ZalriVel;
 

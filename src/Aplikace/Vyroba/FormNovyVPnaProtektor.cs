@@ -265,9 +265,9 @@ namespace Alvilia.Aplikace
                     {
                         protektorSkladLookup.Data = s.NaSklade;
                     }
-                    if (s.Zakazka is VyrobniZakazka vv)
+                    if (s.Zakazka is VyrobniZakazka vyrobniZakazka)
                     {
-                        ZakazkaLookup.Data = vv;
+                        ZakazkaLookup.Data = vyrobniZakazka;
                     }
                     else
                     {
@@ -291,12 +291,9 @@ namespace Alvilia.Aplikace
                 PripustnaHodnotaParametruProduktu? dezen = kostraDezenLookup.Data as PripustnaHodnotaParametruProduktu;
                 if (kostra != null && kostra.Kod != null && kostra.Kod.Length >= 6 && kostra.Kod.Substring(2, 1) == "." && dezen != null)
                 {
-                    string? kostraSirka = null;
-                    string? kostraVyska = null;
-                    string? kostraPrumer = null;
-                    kostraSirka = kostra.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == parametrSirkaOid)?.Hodnota;
-                    kostraVyska = kostra.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == parametrVyskaOid)?.Hodnota;
-                    kostraPrumer = kostra.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == parametrPrumerOid)?.Hodnota;
+                    string? kostraSirka = kostra.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == parametrSirkaOid)?.Hodnota;
+                    string? kostraVyska = kostra.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == parametrVyskaOid)?.Hodnota;
+                    string? kostraPrumer = kostra.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == parametrPrumerOid)?.Hodnota;
 
                     string kodTyp2;                    
                     if (kostra.Kod.Substring(0, 2) == "30")
@@ -396,9 +393,9 @@ namespace Alvilia.Aplikace
                                     {
                                         seriemuzeprojit = true;
                                     }
-                                    else if (kostraSerieLookup.Data is Serie)
+                                    else if (kostraSerieLookup.Data is Serie s)
                                     {
-                                        serie = (Serie)kostraSerieLookup.Data;
+                                        serie = s;
                                         seriemuzeprojit = true;
                                     }
                                     if (seriemuzeprojit)
@@ -406,9 +403,9 @@ namespace Alvilia.Aplikace
                                         DatovyProstor datovyProstor = kostra.DatovyProstor;
                                         // if-else kdy protektor existuje a dezén je validní
                                         Produkt? protektor = null;
-                                        if (protektorProduktLookup.Data is Produkt)
+                                        if (protektorProduktLookup.Data is Produkt p)
                                         {
-                                            protektor = (Produkt)protektorProduktLookup.Data;
+                                            protektor = p;
                                         }
                                         else
                                         {
@@ -538,9 +535,9 @@ namespace Alvilia.Aplikace
                     {
                         seriemuzeprojit = true;
                     }
-                    else if (kostraSerieLookup.Data is Serie)
+                    else if (kostraSerieLookup.Data is Serie s)
                     {
-                        serie = (Serie)kostraSerieLookup.Data;
+                        serie = s;
                         seriemuzeprojit = true;
                     }
                     if (seriemuzeprojit)
