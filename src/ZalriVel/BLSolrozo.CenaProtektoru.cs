@@ -13,15 +13,13 @@ namespace Alvilia.ZalriVel
         {
             using (var s = new DatovyProstor())
             {
-                decimal k;
-                k = 1.05m;
+                decimal k = 1.05m;
                 foreach (var c in (from x in s.Query<CenaZL>() where x.Produkt != null && x.Produkt.Kod != null && x.ZakazkovyList.Oid == 2 select x).ToList())
                 {
                     var cast = c.Cena;
                     if (cast > 1)
                     {
-                        var castNova = Math.Ceiling(cast * k);
-                        c.Cena = castNova;
+                        c.Cena = Math.Ceiling(cast * k);
                         s.CommitChanges();
                     }
                 }
@@ -32,16 +30,14 @@ namespace Alvilia.ZalriVel
                     var cast = c.Cena;
                     if (cast > 1)
                     {
-                        var castNova = Math.Ceiling(cast * k);
-                        c.Cena = castNova;
+                        c.Cena = Math.Ceiling(cast * k);
                         s.CommitChanges();
                     }
                 }
 
                 foreach (var c in (from x in s.Query<CenaProduktu>() where x.Produkt != null && x.Produkt.Kategorie.Any(y => y.Kategorie.Parent.Oid == 10) && x.Cenik == "A" select x).ToList())
                 {
-                    var castNova = Math.Ceiling(c.Cena * k);
-                    c.Cena = castNova;
+                    c.Cena = Math.Ceiling(c.Cena * k);
                     s.CommitChanges();
                 }
             }

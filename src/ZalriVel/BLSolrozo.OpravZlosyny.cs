@@ -2,10 +2,8 @@ using System;
 using Aplex.Framework;
 using Alvilia.Aplikace;
 using DevExpress.Xpo;
-using DevExpress.Data.Filtering;
 using System.IO;
 using System.Collections.ObjectModel;
-using System.Text.Json;
 using System.Linq;
 
 namespace Alvilia.ZalriVel
@@ -52,7 +50,7 @@ namespace Alvilia.ZalriVel
                         Doklad doklad = Doklad.Poridit(radaDokladu, null);
                         if (doklad is Prijemka dklPR)
                         {
-                            int poccolc = 0;
+                            int pocetVet = 0;
                             var stavSkladuVProduktu =
                                 ax.Query<PohybProduktu>()
                                 .Where(x => !x.NeskladovyPohyb && x.Doklad.Datum.Date <= datum)
@@ -129,9 +127,9 @@ namespace Alvilia.ZalriVel
                             dklPR.Datum = datum;
                             foreach (var itemR in result)
                             {
-                                poccolc++;
+                                pocetVet++;
 
-                                string log360 = "";
+                                string zakaznik = "";
 
                                 var sklad = ax.GetObjectByKey<Sklad>(itemR.SkladOid);
                                 var polozka = ax.GetObjectByKey<Produkt>(itemR.ProduktOid);
@@ -144,35 +142,33 @@ namespace Alvilia.ZalriVel
 
                                 if (polozka == null)
                                 {
-                                    log += $"Nenalezena položka pro kód {itemR.PolozkaKod} - sklad {sklad} zákazník {log360}{Environment.NewLine}";
+                                    log += $"Nenalezena položka pro kód {itemR.PolozkaKod} - sklad {sklad} zákazník {zakaznik}{Environment.NewLine}";
                                     continue;
                                 }
 
                                 string msKod = polozka.MS?.Kod;
-                                PohybProduktu polPrijemTaraz = new PohybProduktu(ax);
-                                dklPR.PohybyProduktu.Add(polPrijemTaraz);
-                                polPrijemTaraz.Strana = DruhPrijemVydejEnum.Prijem;
-                                polPrijemTaraz.Datum = datum;
-                                polPrijemTaraz.Sklad = sklad;
-                                polPrijemTaraz.DP = dpm;
-                                polPrijemTaraz.Produkt = polozka;
-                                polPrijemTaraz.Mnozstvi = -itemR.Mnozstvi;
-                                polPrijemTaraz.CastkaNaklad = -itemR.Castka;
+                                PohybProduktu polPrijem = new PohybProduktu(ax);
+                                dklPR.PohybyProduktu.Add(polPrijem);
+                                polPrijem.Strana = DruhPrijemVydejEnum.Prijem;
+                                polPrijem.Datum = datum;
+                                polPrijem.Sklad = sklad;
+                                polPrijem.DP = dpm;
+                                polPrijem.Produkt = polozka;
+                                polPrijem.Mnozstvi = -itemR.Mnozstvi;
+                                polPrijem.CastkaNaklad = -itemR.Castka;
 
                                 //napocet do dodejky                                    
                                 if (polozka.MS?.Oid != null)
                                 {
-                                    pomSolrozoNapoctyMSSklad poloka360 = null;
-
-                                    poloka360 = polozkyNoveDoladu.FirstOrDefault(x => x.kodMS == msKod);
-                                    if (poloka360 == null)
+                                    pomSolrozoNapoctyMSSklad napocetMS = polozkyNoveDoladu.FirstOrDefault(x => x.kodMS == msKod);
+                                    if (napocetMS == null)
                                     {
-                                        poloka360 = new pomSolrozoNapoctyMSSklad();
-                                        poloka360.kodMS = msKod;
-                                        polozkyNoveDoladu.Add(poloka360);
+                                        napocetMS = new pomSolrozoNapoctyMSSklad();
+                                        napocetMS.kodMS = msKod;
+                                        polozkyNoveDoladu.Add(napocetMS);
                                     }
-                                    poloka360.mnozstvi += itemR.Mnozstvi;
-                                    poloka360.castka += itemR.Castka;
+                                    napocetMS.mnozstvi += itemR.Mnozstvi;
+                                    napocetMS.castka += itemR.Castka;
                                 }
                             }
 
@@ -180,23 +176,23 @@ namespace Alvilia.ZalriVel
 
                             foreach (var item in polozkyNoveDoladu)
                             {
-                                Produkt polozkaHEHEHE = ax.Query<Produkt>().Where(x => x.Nazev == $"Drobný materiál ZL {item.kodMS}").FirstOrDefault();
-                                if (polozkaHEHEHE == null)
+                                Produkt polozkaDrobnyMaterial = ax.Query<Produkt>().Where(x => x.Nazev == $"Drobný materiál ZL {item.kodMS}").FirstOrDefault();
+                                if (polozkaDrobnyMaterial == null)
                                 {
                                     SupervisorCore.ShowDialogMessage($"Nenalezena položka Drobný materiál ZL {item.kodMS}", "");
                                     return;
                                 }
-                                PohybProduktu polPrijemTaraz = new PohybProduktu(ax);
-                                dklPR.PohybyProduktu.Add(polPrijemTaraz);
-                                polPrijemTaraz.Strana = DruhPrijemVydejEnum.Prijem;
-                                polPrijemTaraz.Datum = datum;
-                                polPrijemTaraz.Sklad = sklad8;
-                                polPrijemTaraz.DP = dpm;
-                                polPrijemTaraz.Produkt = polozkaHEHEHE;
-                                polPrijemTaraz.Mnozstvi = item.mnozstvi;
-                                polPrijemTaraz.CastkaNaklad = item.castka;
+                                PohybProduktu polPrijem = new PohybProduktu(ax);
+                                dklPR.PohybyProduktu.Add(polPrijem);
+                                polPrijem.Strana = DruhPrijemVydejEnum.Prijem;
+                                polPrijem.Datum = datum;
+                                polPrijem.Sklad = sklad8;
+                                polPrijem.DP = dpm;
+                                polPrijem.Produkt = polozkaDrobnyMaterial;
+                                polPrijem.Mnozstvi = item.mnozstvi;
+                                polPrijem.CastkaNaklad = item.castka;
                             }
-                            log += $"Pocet vět celkem{poccolc}{Environment.NewLine}";
+                            log += $"Pocet vět celkem{pocetVet}{Environment.NewLine}";
                             log += $"Mn:{dklPR.PohybyProduktu.Sum(x => x.Mnozstvi)} Kc:{dklPR.PohybyProduktu.Sum(x => x.CastkaNaklad)}";
 
                             using (StreamWriter writer = new StreamWriter(logFile))

@@ -292,15 +292,13 @@ namespace Alvilia.ZalriVel
 
                 foreach (CenaProduktu cenaProduktu in ds.Query<CenaProduktu>().Where(x => x.Produkt != null && x.Produkt.Kod != null &&  (x.Produkt.Kod.Substring(0, 3) == "20." || x.Produkt.Kod.Substring(0, 3) == "21.") && x.Cenik == "A").ToList())
                 {
-                    decimal nc = Math.Ceiling((cenaProduktu.Cena * kurz / 10)) * 10;
-                    cenaProduktu.Cena = nc;
+                    cenaProduktu.Cena = Math.Ceiling((cenaProduktu.Cena * kurz / 10)) * 10;
                     ds.CommitChanges();
                 }
 
                 foreach (CenaZL cenaProduktu in ds.Query<CenaZL>().Where(x => x.Produkt != null && x.Produkt.Kod != null).ToList())
                 {
-                    decimal nc = Math.Ceiling((cenaProduktu.Cena * kurz));
-                    cenaProduktu.Cena = nc;
+                    cenaProduktu.Cena = Math.Ceiling((cenaProduktu.Cena * kurz));
                     ds.CommitChanges();
                 }
 

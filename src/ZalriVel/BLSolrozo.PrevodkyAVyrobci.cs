@@ -6,7 +6,6 @@ using Alvilia.Aplikace;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Linq.Expressions;
 
 public partial class BLSolrozo
 {
@@ -45,16 +44,14 @@ public partial class BLSolrozo
 					var grolist = from y in vazeb1
 								  group y by y.Prijem.Doklad.Cislo;
 
-					foreach (Int64 kov in from x in grolist
+					foreach (Int64 cisloPrijemky in from x in grolist
 										  select x.Key)
 					{
-						Int32 vazbaJeNawww = (Int32)kov;
-
 						KontrolaVazeb row = new KontrolaVazeb();
 						row.VydejkaOid = item.oid;
 						row.VydejkaCislo = item.cislo;
 						row.VydejkaGT = item.cizidi;
-						row.VydejPrijemkaZVazby = vazbaJeNawww;
+						row.VydejPrijemkaZVazby = (Int32)cisloPrijemky;
 
 						OK = true;
 
@@ -63,11 +60,11 @@ public partial class BLSolrozo
 
 					if(!OK && !string.IsNullOrWhiteSpace(item.cizidi))
 					{
-						var M1 = from x in prostor.Query<Prijemka>()
+						var prijemkyZHS = from x in prostor.Query<Prijemka>()
 								 where x.HS_Obj == item.cizidi
 								 select x;
 
-						foreach(var p in M1)
+						foreach(var p in prijemkyZHS)
 						{
 							KontrolaVazeb row = new KontrolaVazeb();
 							row.VydejkaOid = item.oid;
@@ -151,7 +148,7 @@ public partial class BLSolrozo
 			try
 			{
 
-				XPCollection<Vyrobce> V1 = new XPCollection<Vyrobce>(prostor, true);
+				XPCollection<Vyrobce> vyrobci = new XPCollection<Vyrobce>(prostor, true);
 
 				var produkty = from x in prostor.Query<Produkt>()
 							   where 
@@ -164,7 +161,7 @@ public partial class BLSolrozo
 
 					if (!String.IsNullOrWhiteSpace(firmaId))
 					{
-						p.Vyrobce = V1.FirstOrDefault(x => x.Kod == firmaId);
+						p.Vyrobce = vyrobci.FirstOrDefault(x => x.Kod == firmaId);
 					}
 
 					if (p.Vyrobce != null)
@@ -205,7 +202,7 @@ public partial class BLSolrozo
 			try
 			{
 
-				XPCollection<PripustnaHodnotaParametruProduktu> V1 = new XPCollection<PripustnaHodnotaParametruProduktu>(prostor, true);
+				XPCollection<PripustnaHodnotaParametruProduktu> pripustneHodnoty = new XPCollection<PripustnaHodnotaParametruProduktu>(prostor, true);
 
 				Int32? DezenOid = prostor.Query<ParametrProduktu>().FirstOrDefault(x => x.Kod == "profile")?.Oid;
 

@@ -3,10 +3,7 @@ using DevExpress.Xpo;
 using Alvilia.Aplikace;
 using Alvilia.Aplikace.Forms;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Linq;
-using System.Linq.Expressions;
-using System.Net.NetworkInformation;
 
 
 namespace Alvilia.ZalriVel
@@ -44,7 +41,7 @@ namespace Alvilia.ZalriVel
         {
             using (Session session = SupervisorCore.GetSession())
             {
-                int doplnobdex = 0;
+                int doplneno = 0;
                 int prohledano = 0;
 
                 foreach (Serie serie in session.Query<Serie>().Where(x => x.Cislo != "999999" && x.Produkt != null && x.Produkt.Kod.Length >= 3 && (x.Produkt.Kod.Substring(0, 3) == "20." || (x.Produkt.Kod.StartsWith("21.") && x.Dodavatel == null && x.Pozadavky.Any()))))
@@ -57,11 +54,11 @@ namespace Alvilia.ZalriVel
                     {
                         serie.Dodavatel = pozadavek.Doklad.Subjekt;
                         serie.Save();
-                        doplnobdex++;
+                        doplneno++;
                     }
                 }
 
-                SupervisorCore.ShowDialogMessage(string.Format("Vybráno {0}{2}Doplněno {1}", prohledano, doplnobdex, System.Environment.NewLine));
+                SupervisorCore.ShowDialogMessage(string.Format("Vybráno {0}{2}Doplněno {1}", prohledano, doplneno, System.Environment.NewLine));
             }
         }
 
@@ -97,26 +94,26 @@ namespace Alvilia.ZalriVel
         public override List<Aplex.Framework.Application.AXMenuItem> DejMenuAkci(Aplex.Framework.IAXInteractive proPrvek)
         {
             System.Collections.Generic.List<Aplex.Framework.Application.AXMenuItem> menuAkci = base.DejMenuAkci(proPrvek);
-            if (proPrvek.Form is FormKniha && ((FormKniha)proPrvek.Form).DataType == typeof(Prijemka))
+            if (proPrvek.Form is FormKniha kniha && kniha.DataType == typeof(Prijemka))
             {
-                Aplex.Framework.Application.AXMenuButton classa = new Aplex.Framework.Application.AXMenuButton(proPrvek.Form);
-                classa.Caption = "Příjem KEX";
-                classa.Clicked += new System.EventHandler(TlacitkoNovaZakazkaProtekrory_Clicked);
-                classa.Enabled = true;
-                classa.ImageName = "Tag";
-                menuAkci.Insert(0, classa);
+                Aplex.Framework.Application.AXMenuButton tlacitkoPrijemKex = new Aplex.Framework.Application.AXMenuButton(proPrvek.Form);
+                tlacitkoPrijemKex.Caption = "Příjem KEX";
+                tlacitkoPrijemKex.Clicked += new System.EventHandler(TlacitkoNovaZakazkaProtekrory_Clicked);
+                tlacitkoPrijemKex.Enabled = true;
+                tlacitkoPrijemKex.ImageName = "Tag";
+                menuAkci.Insert(0, tlacitkoPrijemKex);
 
 
             }
 
-            if (proPrvek.Form is FormDoklad && ((FormDoklad)proPrvek.Form).DataType == typeof(Prijemka))
+            if (proPrvek.Form is FormDoklad formDoklad && formDoklad.DataType == typeof(Prijemka))
             {
-                Aplex.Framework.Application.AXMenuButton classa = new Aplex.Framework.Application.AXMenuButton(proPrvek.Form);
-                classa.Caption = "Příjem KEX";
-                classa.Clicked += new System.EventHandler(TlacitkoPrijemKexNaDokladu_Clicked);
-                classa.Enabled = true;
-                classa.ImageName = "Tag";
-                menuAkci.Insert(0, classa);
+                Aplex.Framework.Application.AXMenuButton tlacitkoPrijemKex = new Aplex.Framework.Application.AXMenuButton(proPrvek.Form);
+                tlacitkoPrijemKex.Caption = "Příjem KEX";
+                tlacitkoPrijemKex.Clicked += new System.EventHandler(TlacitkoPrijemKexNaDokladu_Clicked);
+                tlacitkoPrijemKex.Enabled = true;
+                tlacitkoPrijemKex.ImageName = "Tag";
+                menuAkci.Insert(0, tlacitkoPrijemKex);
 
 
 
@@ -152,9 +149,9 @@ namespace Alvilia.ZalriVel
         private void TlacitkoPrijemKexNaDokladu_Clicked(object sender, System.EventArgs e)
         {
 
-            if (sender is Aplex.Framework.Application.AXMenuItem)
+            if (sender is Aplex.Framework.Application.AXMenuItem mnu)
             {
-                Alvilia.Aplikace.Forms.FormData form = (Alvilia.Aplikace.Forms.FormData)((Aplex.Framework.Application.AXMenuItem)sender).Form;
+                Alvilia.Aplikace.Forms.FormData form = (Alvilia.Aplikace.Forms.FormData)mnu.Form;
 
 
                 bool opakovat = false;
@@ -192,20 +189,19 @@ namespace Alvilia.ZalriVel
 
         private async void TlacitkoNovaZakazkaProtekrory_Clicked(object sender, System.EventArgs e)
         {
-            if (sender is Aplex.Framework.Application.AXMenuItem)
+            if (sender is Aplex.Framework.Application.AXMenuItem mi)
             {
-                Aplex.Framework.Application.AXMenuItem mi = (Aplex.Framework.Application.AXMenuItem)sender;
 
                 FormData form = (FormData)mi.Form;
 
                 if (form is FormKniha)
                 {
-                    UlohaPrijemProtektoru pravidla = new UlohaPrijemProtektoru();
-                    FormPrijemProtektoru p3 = await pravidla.RunEx() as FormPrijemProtektoru;
-                    if (p3 != null)
+                    UlohaPrijemProtektoru uloha = new UlohaPrijemProtektoru();
+                    FormPrijemProtektoru formPrijem = await uloha.RunEx() as FormPrijemProtektoru;
+                    if (formPrijem != null)
                     {
-                        p3.formkreloadu = form;
-                        p3.Show();
+                        formPrijem.formkreloadu = form;
+                        formPrijem.Show();
                     }
                 }
             }

@@ -1,10 +1,8 @@
 using DevExpress.Xpo;
 using Alvilia.Aplikace;
-using Alvilia.ZalriVel;
 using Aplex.Framework;
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Linq;
 
 namespace Alvilia.ZalriVel;
@@ -32,9 +30,9 @@ public partial class BLSolrozo
 
                 uof.CommitChanges();
             }
-            catch (Exception ial)
+            catch (Exception ex)
             {
-                Supervisor.LogException(ial);
+                Supervisor.LogException(ex);
             }
         }
     }
@@ -127,21 +125,21 @@ public partial class BLSolrozo
         if (produkt != null)
         {
             var uof = produkt.Session;
-            var hodnota20_profil = produkt.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == oidParametru);
-            if (hodnota20_profil != null && hodnota20_profil.HodnotaVybrana == null)
+            var hodnotaParametru = produkt.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == oidParametru);
+            if (hodnotaParametru != null && hodnotaParametru.HodnotaVybrana == null)
             {
                 //pokud je měřeno textem
-                if (!string.IsNullOrWhiteSpace(hodnota20_profil.HodnotaText))
+                if (!string.IsNullOrWhiteSpace(hodnotaParametru.HodnotaText))
                 {
-                    hodnota20_profil.HodnotaVybrana = colHodnoty.FirstOrDefault(x => x.Parametr.Oid == oidParametru && x.Hodnota != null && x.Hodnota.Trim() == hodnota20_profil.HodnotaText.Trim());
-                    if (hodnota20_profil.HodnotaVybrana == null)
+                    hodnotaParametru.HodnotaVybrana = colHodnoty.FirstOrDefault(x => x.Parametr.Oid == oidParametru && x.Hodnota != null && x.Hodnota.Trim() == hodnotaParametru.HodnotaText.Trim());
+                    if (hodnotaParametru.HodnotaVybrana == null)
                     {
                         var vybrana = new PripustnaHodnotaParametruProduktu(uof)
                         {
                             Parametr = uof.Query<ParametrProduktu>().FirstOrDefault(x => x.Oid == oidParametru),
-                            Hodnota = hodnota20_profil.HodnotaText.Trim()
+                            Hodnota = hodnotaParametru.HodnotaText.Trim()
                         };
-                        hodnota20_profil.HodnotaVybrana = vybrana;
+                        hodnotaParametru.HodnotaVybrana = vybrana;
                         colHodnoty.Add(vybrana);
                     }
                 }
@@ -151,13 +149,13 @@ public partial class BLSolrozo
 
     private static void DoplnTyp2Solrozo(UniqueCaseInsensitiveIndex<Typ2Produktu> typy, DatovyProstor uof, string kod, string nazev)
     {
-        Typ2Produktu solrozo;
-        if (!typy.TryGetValue(kod, out solrozo))
+        Typ2Produktu typ;
+        if (!typy.TryGetValue(kod, out typ))
         {
-            solrozo = new Typ2Produktu(uof);
-            solrozo.Kod = kod;
-            solrozo.Nazev = nazev;
-            typy.Add(kod, solrozo);
+            typ = new Typ2Produktu(uof);
+            typ.Kod = kod;
+            typ.Nazev = nazev;
+            typy.Add(kod, typ);
         }
     }
 
@@ -172,8 +170,7 @@ public partial class BLSolrozo
 
                 var ppr = prijemka.PohybyProduktu.Where(x => x.VazbyPrijmuNaVydeje.Any()).FirstOrDefault();
                 var vydej = ppr?.VazbyPrijmuNaVydeje.FirstOrDefault()?.Vydej?.Doklad;
-                var dodList = vydej as DodaciList;
-                if (dodList != null)
+                if (vydej is DodaciList dodList)
                 {
                     foreach (var pppr in prijemka.PohybyProduktu.Where(x => x.Produkt != null && x.Mnozstvi != 0))
                     {

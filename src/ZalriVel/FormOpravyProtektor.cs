@@ -1,7 +1,5 @@
 using Aplex.Framework;
 using Aplex.Framework.Application;
-using static Aplex.Framework.SupervisorCore;
-using DevExpress.Data.Filtering;
 using DevExpress.Xpo;
 using Alvilia.Aplikace;
 using Alvilia.Aplikace.Forms;

@@ -217,20 +217,14 @@ namespace Alvilia.ZalriVel
 
         private void NastavProtektor()
         {
-            object obj = kostraProduktLookup.Data;
-            if (obj is Produkt kostra)
+            if (kostraProduktLookup.Data is Produkt kostra)
             {
-                obj =kostraDezenLookup.Data;
-                if (obj is PripustnaHodnotaParametruProduktu dezen)
+                if (kostraDezenLookup.Data is PripustnaHodnotaParametruProduktu dezen)
                 {
                    
-                    string kostraSirka = null;
-                    string kostraVyska = null;
-                    string kostraPrumer = null;
-
-                    kostraSirka = kostra.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == parametrSirkaOid)?.Hodnota;
-                    kostraVyska = kostra.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == parametrVyskaOid)?.Hodnota;
-                    kostraPrumer = kostra.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == parametrPrumerOid)?.Hodnota;
+                    string kostraSirka = kostra.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == parametrSirkaOid)?.Hodnota;
+                    string kostraVyska = kostra.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == parametrVyskaOid)?.Hodnota;
+                    string kostraPrumer = kostra.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == parametrPrumerOid)?.Hodnota;
 
                     Produkt protektor = DataSpace.Session.Query<Produkt>()
                         .Where(x => x.Vyrobce == kostra.Vyrobce
@@ -289,9 +283,9 @@ namespace Alvilia.ZalriVel
                         {
                             string kodrada = stredisko?.KodRadyPR;
                             Sklad sklad = null;
-                            if (skladLookup.Data is Sklad)
+                            if (skladLookup.Data is Sklad vybranySklad)
                             {
-                                sklad = (Sklad)skladLookup.Data;
+                                sklad = vybranySklad;
                             }
 
                             var data = new List<DataProPrijemKosterSolrozo>();

@@ -165,13 +165,9 @@ namespace Alvilia.Aplikace
         {
             if (kostraProduktLookup.Data is Produkt kostra && kostraDezenLookup.Data is PripustnaHodnotaParametruProduktu dezen)
             {
-                string kostraSirka = null;
-                string kostraVyska = null;
-                string kostraPrumer = null;
-
-                kostraSirka = kostra.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == parametrSirkaOid)?.Hodnota;
-                kostraVyska = kostra.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == parametrVyskaOid)?.Hodnota;
-                kostraPrumer = kostra.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == parametrPrumerOid)?.Hodnota;
+                string kostraSirka = kostra.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == parametrSirkaOid)?.Hodnota;
+                string kostraVyska = kostra.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == parametrVyskaOid)?.Hodnota;
+                string kostraPrumer = kostra.HodnotyParametru.FirstOrDefault(x => x.Parametr.Oid == parametrPrumerOid)?.Hodnota;
 
                 var protektor = DataSpace.Session.Query<Produkt>()
                     .Where(x => x.Vyrobce == kostra.Vyrobce
@@ -201,16 +197,16 @@ namespace Alvilia.Aplikace
             var dp = prijemka.DatovyProstor;
 
             Stredisko stredisko = null;
-            var oidStry = Uzivatel.PrihlasenehyUzivatel?.Role?.Stredisko?.Oid;
-            if (oidStry != null)
-                stredisko = dp.Session.GetObjectByKey<Stredisko>(oidStry);
+            var oidStrediska = Uzivatel.PrihlasenehyUzivatel?.Role?.Stredisko?.Oid;
+            if (oidStrediska != null)
+                stredisko = dp.Session.GetObjectByKey<Stredisko>(oidStrediska);
 
             if (true)
             {
-                Sklad vybySklad = null;
-                if (skladLookup.Data is Sklad)
+                Sklad vybranySklad = null;
+                if (skladLookup.Data is Sklad sklad)
                 {
-                    vybySklad = dp.Session.GetObjectByKey<Sklad>((skladLookup.Data as Sklad).Oid);
+                    vybranySklad = dp.Session.GetObjectByKey<Sklad>(sklad.Oid);
                 }
                 List<DataProPrijemKosterSolrozo> dataKost = new List<DataProPrijemKosterSolrozo>() {
                         new DataProPrijemKosterSolrozo()
@@ -219,7 +215,7 @@ namespace Alvilia.Aplikace
                         Dezen = dezen,
                         Kusu = (int)SpinPocetVyrobku.Data,
                         PocetCyklu = 1,
-                        Sklad = vybySklad,
+                        Sklad = vybranySklad,
                         },
                         new DataProPrijemKosterSolrozo()
                         {
@@ -227,7 +223,7 @@ namespace Alvilia.Aplikace
                         Dezen = dezen,
                         Kusu = (int)SpinPocetVyrobku1.Data,
                         PocetCyklu = 2,
-                        Sklad = vybySklad,
+                        Sklad = vybranySklad,
                         },
                         new DataProPrijemKosterSolrozo()
                         {
@@ -235,7 +231,7 @@ namespace Alvilia.Aplikace
                         Dezen = dezen,
                         Kusu = (int)SpinPocetVyrobku2.Data,
                         PocetCyklu = 3,
-                        Sklad = vybySklad,
+                        Sklad = vybranySklad,
                         }
                     };
 

@@ -47,9 +47,9 @@ public class ChovaniZakazekSolrozo : ChovaniDatVAplikaci
         base.NastavHledacek(info, zPrvku, jakoClen, data);
         if (jakoClen == "ZastupceOdberatele")
         {
-            if (data is Zakazka && (data as Zakazka).Odberatel != null)
+            if (data is Zakazka zakazka && zakazka.Odberatel != null)
             {
-                Subjekt odberatel = (data as Zakazka).Odberatel;
+                Subjekt odberatel = zakazka.Odberatel;
                 info.Criteria = new BinaryOperator("VychoziVazba.Nadsubjekt.Oid", odberatel.Oid);
             }
         }
@@ -59,9 +59,8 @@ public class ChovaniZakazekSolrozo : ChovaniDatVAplikaci
         }
         if (jakoClen == "Balicek")
         {
-            if (data is ServisniZakazka)
+            if (data is ServisniZakazka zakazka)
             {
-                var zakazka = (ServisniZakazka)data;
                 CriteriaOperator criteria = null;
                 if (zakazka.Stredisko != null)
                 {
@@ -120,7 +119,7 @@ public class ChovaniZakazekSolrozo : ChovaniDatVAplikaci
     {
         List<AXMenuItem> results = base.DejMenuAkci(proPrvek);
 
-        if (proPrvek.Form is Forms.FormKniha && ((Forms.FormKniha)proPrvek.Form).FormJakoHledacek == false || proPrvek.Form is Forms.FormDoklad)
+        if (proPrvek.Form is Forms.FormKniha kniha && kniha.FormJakoHledacek == false || proPrvek.Form is Forms.FormDoklad)
         {
             var zmenaPrijezduMenuButton = new AXMenuButton(proPrvek.Form, "prijezdTed")
             {
@@ -186,9 +185,8 @@ public class ChovaniZakazekSolrozo : ChovaniDatVAplikaci
 
         bool readOnly = proPrvek.Form.ReadOnly;
 
-        if (proPrvek is AXColumnsView)
+        if (proPrvek is AXColumnsView tabulka)
         {
-            AXColumnsView tabulka = (AXColumnsView)proPrvek;
             if (tabulka.ViewerMode == AXViewerControl.ViewerModeEnum.Tabulka || readOnly == true)
             {
 
@@ -234,18 +232,17 @@ public class ChovaniZakazekSolrozo : ChovaniDatVAplikaci
     }
     private void PrijezdTed_Clicked(object sender, EventArgs e)
     {
-        if (sender is AXMenuItem)
+        if (sender is AXMenuItem mnu)
         {
-            AXMenuItem mnu = (AXMenuItem)sender;
             Forms.FormData form = (Forms.FormData)mnu.Form;
-            if (form is Forms.FormEditovatelneData)
+            if (form is Forms.FormEditovatelneData editovatelnyForm)
             {
-                if (((Forms.FormEditovatelneData)mnu.Form).StavEditace == TypPraceSDatyEnum.EditujeSe ||
-                    ((Forms.FormEditovatelneData)mnu.Form).StavEditace == TypPraceSDatyEnum.NovyZaznam)
+                if (editovatelnyForm.StavEditace == TypPraceSDatyEnum.EditujeSe ||
+                    editovatelnyForm.StavEditace == TypPraceSDatyEnum.NovyZaznam)
                 {
-                    if (((Forms.FormEditovatelneData)form).Data is ServisniZakazka)
+                    if (editovatelnyForm.Data is ServisniZakazka zakazka)
                     {
-                        ((ServisniZakazka)((Forms.FormEditovatelneData)form).Data).DatumPrijezdu = DateTime.Now;
+                        zakazka.DatumPrijezdu = DateTime.Now;
                     }
                 }
             }
@@ -253,21 +250,19 @@ public class ChovaniZakazekSolrozo : ChovaniDatVAplikaci
     }
     private void VystavitOD_Clicked(object sender, EventArgs e)
     {
-        if (sender is AXMenuItem)
+        if (sender is AXMenuItem mnu)
         {
-            AXMenuItem mnu = (AXMenuItem)sender;
             Forms.FormData form = (Forms.FormData)mnu.Form;
-            if (form is Forms.FormEditovatelneData)
+            if (form is Forms.FormEditovatelneData editovatelnyForm)
             {
-                if (((Forms.FormEditovatelneData)mnu.Form).StavEditace != TypPraceSDatyEnum.Prohlizeni)
+                if (editovatelnyForm.StavEditace != TypPraceSDatyEnum.Prohlizeni)
                 {
                     return;
                 }
             }
             IAXInteractive iaxFormdokladOD = ChovaniAplikace.DejFormDetailuAUkaz(form, typeof(ObjednavkaDosla));
-            if (iaxFormdokladOD is FormDokladObjednavkyDosle)
+            if (iaxFormdokladOD is FormDokladObjednavkyDosle formOD)
             {
-                FormDokladObjednavkyDosle formOD = (FormDokladObjednavkyDosle)iaxFormdokladOD;
                 formOD.Parameters.Add(new NamedParameter() { Name = "klicZakazkyKNacteni", Value = form.FocusedDataObject.Key });
                 formOD.Poridit(null);
             }
@@ -276,22 +271,20 @@ public class ChovaniZakazekSolrozo : ChovaniDatVAplikaci
 
     private void VystavDLprace_Clicked(object sender, EventArgs e)
     {
-        if (sender is AXMenuItem)
+        if (sender is AXMenuItem mnu)
         {
-            AXMenuItem mnu = (AXMenuItem)sender;
             Forms.FormData form = (Forms.FormData)mnu.Form;
             IAXInteractive iaxFormdokladDL = ChovaniAplikace.DejFormDetailu(form, typeof(DodaciList));
-            if (iaxFormdokladDL is FormDokladDodListu)
+            if (iaxFormdokladDL is FormDokladDodListu formDL)
             {
-                FormDokladDodListu formDL = (FormDokladDodListu)iaxFormdokladDL;
                 formDL.Parameters.Add(new NamedParameter() { Name = "klicZakazkyKNacteni", Value = form.FocusedDataObject.Key });
                 formDL.Parameters.Add(new NamedParameter() { Name = "klicDopravniDispozice", Value = "Servis" });
                 var focusedDataObject = form.FocusedDataObject;
                 Stredisko stredisko = null;
                 //nactu zakazku
-                if (focusedDataObject is Zakazka)
+                if (focusedDataObject is Zakazka vybranaZakazka)
                 {
-                    stredisko = ((Zakazka)focusedDataObject).Stredisko;
+                    stredisko = vybranaZakazka.Stredisko;
                 }
                 else if (focusedDataObject.Key is Int32)
                 {
@@ -335,22 +328,20 @@ public class ChovaniZakazekSolrozo : ChovaniDatVAplikaci
     }
     private void VystavDLprodej_Clicked(object sender, EventArgs e)
     {
-        if (sender is AXMenuItem)
+        if (sender is AXMenuItem mnu)
         {
-            AXMenuItem mnu = (AXMenuItem)sender;
             Forms.FormData form = (Forms.FormData)mnu.Form;
             IAXInteractive iaxFormdokladDL = ChovaniAplikace.DejFormDetailu(form, typeof(DodaciList));
-            if (iaxFormdokladDL is FormDokladDodListu)
+            if (iaxFormdokladDL is FormDokladDodListu formDL)
             {
-                FormDokladDodListu formDL = (FormDokladDodListu)iaxFormdokladDL;
                 formDL.Parameters.Add(new NamedParameter() { Name = "klicZakazkyKNacteni", Value = form.FocusedDataObject.Key });
                 formDL.Parameters.Add(new NamedParameter() { Name = "klicDopravniDispozice", Value = "Prodej" });
                 var focusedDataObject = form.FocusedDataObject;
                 Stredisko stredisko = null;
                 //nactu zakazku
-                if (focusedDataObject is Zakazka)
+                if (focusedDataObject is Zakazka vybranaZakazka)
                 {
-                    stredisko = ((Zakazka)focusedDataObject).Stredisko;
+                    stredisko = vybranaZakazka.Stredisko;
                 }
                 else if (focusedDataObject.Key is Int32)
                 {
@@ -394,28 +385,26 @@ public class ChovaniZakazekSolrozo : ChovaniDatVAplikaci
     }
     private void VystavPR_Clicked(object sender, EventArgs e)
     {
-        if (sender is AXMenuItem)
+        if (sender is AXMenuItem mnu)
         {
-            AXMenuItem mnu = (AXMenuItem)sender;
             Forms.FormData form = (Forms.FormData)mnu.Form;
-            if (form is Forms.FormEditovatelneData)
+            if (form is Forms.FormEditovatelneData editovatelnyForm)
             {
-                if (((Forms.FormEditovatelneData)mnu.Form).StavEditace != TypPraceSDatyEnum.Prohlizeni)
+                if (editovatelnyForm.StavEditace != TypPraceSDatyEnum.Prohlizeni)
                 {
                     return;
                 }
             }
             IAXInteractive iaxFormdokladPR = ChovaniAplikace.DejFormDetailu(form, typeof(Prijemka));
-            if (iaxFormdokladPR is FormDokladPrijemka)
+            if (iaxFormdokladPR is FormDokladPrijemka formPR)
             {
-                FormDokladPrijemka formPR = (FormDokladPrijemka)iaxFormdokladPR;
                 formPR.Parameters.Add(new NamedParameter() { Name = "klicZakazkyKNacteni", Value = form.FocusedDataObject.Key });
                 var focusedDataObject = form.FocusedDataObject;
                 Stredisko stredisko = null;
                 //nactu zakazku
-                if (focusedDataObject is Zakazka)
+                if (focusedDataObject is Zakazka vybranaZakazka)
                 {
-                    stredisko = ((Zakazka)focusedDataObject).Stredisko;
+                    stredisko = vybranaZakazka.Stredisko;
                 }
                 else if (focusedDataObject.Key is Int32)
                 {
@@ -460,9 +449,8 @@ public class ChovaniZakazekSolrozo : ChovaniDatVAplikaci
     }
     private void Vystavfakturu_Clicked(object sender, EventArgs e)
     {
-        if (sender is AXMenuItem)
+        if (sender is AXMenuItem mnu)
         {
-            AXMenuItem mnu = (AXMenuItem)sender;
             Forms.FormData form = (Forms.FormData)mnu.Form;
             IEnumerable<int> klice = form.SelectedDataObjects.Select(x => (Int32)x.Key);
 
@@ -471,21 +459,20 @@ public class ChovaniZakazekSolrozo : ChovaniDatVAplikaci
 
             IAXInteractive iaxFormdokladFV = ChovaniAplikace.DejFormDetailu(form, typeof(FakturaVystavena));
 
-            if (iaxFormdokladFV is FormDokladFakturaVystavena)
+            if (iaxFormdokladFV is FormDokladFakturaVystavena formFV)
             {
-                FormDokladFakturaVystavena formFV = (FormDokladFakturaVystavena)iaxFormdokladFV;
                 formFV.KliceDodacichListuKNacteni = dlProKliceZakazek;
 
                 var focusedDataObject = form.FocusedDataObject;
                 Stredisko stredisko = null;
                 //nactu zakazku
                 System.DateTime datum = DateTime.Now; 
-                if (focusedDataObject is Zakazka)
+                if (focusedDataObject is Zakazka vybranaZakazka)
                 {
-                    stredisko = ((Zakazka)focusedDataObject).Stredisko;
-                    if (((Zakazka)focusedDataObject).DatumUkonceni.HasValue)
+                    stredisko = vybranaZakazka.Stredisko;
+                    if (vybranaZakazka.DatumUkonceni.HasValue)
                     {
-                        datum = ((Zakazka)focusedDataObject).DatumUkonceni.Value;
+                        datum = vybranaZakazka.DatumUkonceni.Value;
                     }
                 }
                 else if (focusedDataObject.Key is Int32)
@@ -535,9 +522,8 @@ public class ChovaniZakazekSolrozo : ChovaniDatVAplikaci
     }
     private void pridejkategoriiclick(object sender, EventArgs e)
     {
-        if (sender is AXMenuItem)
+        if (sender is AXMenuItem mnu)
         {
-            AXMenuItem mnu = (AXMenuItem)sender;
             Tuple<IEnumerable<Zakazka>, int> itm = mnu.Tag as Tuple<IEnumerable<Zakazka>, int>;
             if (itm.Item1 != null)
             {

@@ -61,10 +61,10 @@ namespace Alvilia.Aplikace.Solrozo.Sestavy
         {
             if (this.Podminky.JePodminkaVybrana("ZakazkaZL"))
             {
-                var produktZL = this.Podminky.DejHotnotuPodminy<ZakazkovyList>("ZakazkaZL");
-                if(produktZL != null)
+                var zakazkovyList = this.Podminky.DejHotnotuPodminy<ZakazkovyList>("ZakazkaZL");
+                if(zakazkovyList != null)
                 {
-                    e.Criteria = CriteriaOperator.Parse("[Zakazka] Is Not Null And IsInstanceOfType([Zakazka], ?) And [Zakazka.<ServisniZakazka>ZakazkovyList.Oid] = ?", typeof(ServisniZakazka).FullName, produktZL.Oid);
+                    e.Criteria = CriteriaOperator.Parse("[Zakazka] Is Not Null And IsInstanceOfType([Zakazka], ?) And [Zakazka.<ServisniZakazka>ZakazkovyList.Oid] = ?", typeof(ServisniZakazka).FullName, zakazkovyList.Oid);
                     var predikat = sender as IPodminkaSestavy;
 
                     if (predikat != null && predikat.TypOperatoru == OperatorPodminkyEnum.NeniRovno)
@@ -134,8 +134,7 @@ namespace Alvilia.Aplikace.Solrozo.Sestavy
             DateTime datumDo = (DateTime)this.datetimeEditControlDo.Data;
 
             IList vysledek = null;
-            string vybrana = this.ZvolenaVarianta;
-            switch (vybrana)
+            switch (this.ZvolenaVarianta)
             {
                 case "Za středisko, druh zakázky, produkt, datum":
                     vysledek = (from p in this.DejQuery()
